@@ -1,0 +1,11 @@
+namespace API.Configuration;
+
+public sealed class OpenAIOptions
+{
+    public const string SectionName = "OpenAI";
+
+    public string ApiKey { get; set; } = string.Empty;
+    public string Model { get; set; } = "gpt-5-nano";
+    public int MaxTokens { get; set; } = 1000;
+    public double Temperature { get; set; } = 0.7;
+}

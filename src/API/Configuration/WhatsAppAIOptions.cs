@@ -1,0 +1,8 @@
+namespace API.Configuration;
+
+public sealed class WhatsAppAIOptions
+{
+    public const string SectionName = "WhatsAppAI";
+
+    public string Provider { get; set; } = "OpenAI";
+}

@@ -1,0 +1,6 @@
+namespace API.WhatsApp;
+
+public interface IWhatsAppMessageProcessor
+{
+    Task<string> ProcessAsync(string from, string body);
+}
