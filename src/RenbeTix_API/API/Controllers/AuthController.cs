@@ -1,5 +1,5 @@
 using API.Extensions;
-using API.Models;
+using API.Contracts;
 using API.WhatsApp;
 using DataLayer.Interfaces;
 using Microsoft.AspNetCore.Authorization;

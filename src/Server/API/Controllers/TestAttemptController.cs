@@ -106,12 +106,12 @@ public class TestAttemptController : ControllerBase
             
             // Log test start
             await _activityLogService.LogAsync(
-                action: "TestStarted",
+                eventType: "TestStarted",
                 entityType: "TestAttempt",
                 entityId: created.Id,
                 description: $"Student {created.StudentId} started test {created.TestId} (attempt #{created.AttemptNumber})",
                 userId: created.StudentId,
-                newValues: $"{{\"testId\":\"{created.TestId}\",\"attemptNumber\":{created.AttemptNumber}}}"
+                additionalData: $"{{\"testId\":\"{created.TestId}\",\"attemptNumber\":{created.AttemptNumber}}}"
             );
             
             return CreatedAtAction(nameof(GetById), new { id = created.Id }, created);
@@ -158,12 +158,12 @@ public class TestAttemptController : ControllerBase
             if (action != null)
             {
                 await _activityLogService.LogAsync(
-                    action: action,
+                    eventType: action,
                     entityType: "TestAttempt",
                     entityId: updated.Id,
                     description: $"Test attempt {updated.Id} status changed to {updated.Status}",
                     userId: updated.StudentId,
-                    newValues: $"{{\"testId\":\"{updated.TestId}\",\"status\":\"{updated.Status}\",\"score\":{updated.Score?.ToString() ?? "null"}}}"
+                    additionalData: $"{{\"testId\":\"{updated.TestId}\",\"status\":\"{updated.Status}\",\"score\":{updated.Score?.ToString() ?? "null"}}}"
                 );
             }
             

@@ -1,0 +1,7 @@
+using Models;
+
+namespace DataLayer.Interfaces;
+
+public interface IQuestionRepository : ICrudRepository<Question>
+{
+}

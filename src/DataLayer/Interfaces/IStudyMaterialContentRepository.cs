@@ -1,0 +1,8 @@
+using Models;
+
+namespace DataLayer.Interfaces;
+
+public interface IStudyMaterialContentRepository : ICrudRepository<StudyMaterialContent>
+{
+    Task<StudyMaterialContent?> GetByStudyMaterialIdAsync(Guid studyMaterialId);
+}

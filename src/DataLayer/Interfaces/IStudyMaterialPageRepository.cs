@@ -1,0 +1,8 @@
+using Models;
+
+namespace DataLayer.Interfaces;
+
+public interface IStudyMaterialPageRepository : ICrudRepository<StudyMaterialPage>
+{
+    Task<IEnumerable<StudyMaterialPage>> GetByContentIdAsync(Guid contentId);
+}

@@ -1,0 +1,7 @@
+namespace Models;
+
+public class StudyMaterialContent
+{
+    public Guid Id { get; set; }
+    public Guid StudyMaterialId { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Models;
+
+public class StudyMaterialPage
+{
+    public Guid Id { get; set; }
+    public Guid StudyMaterialContentId { get; set; }
+}

@@ -1,0 +1,67 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using API.Services;
+using Microsoft.EntityFrameworkCore;
+
+namespace API.Tests;
+
+[Collection("api")]
+public class StartAndMiddlewareTests(ApiFactory factory)
+{
+    [Fact]
+    public async Task Start_CreatesTheSchemaAndPreloadsTheDemoData()
+    {
+        using var db = factory.NewContext();
+
+        var client = await db.ClientInformations.SingleAsync(c => c.Id == PreloadedData.DefaultClientId);
+        Assert.True(client.IsActive);
+        Assert.Equal(PreloadedData.DefaultJoiningCode, client.ClientInformationCode);
+        Assert.Equal(new[] { "Admin", "Instructor", "Student" }, await db.Roles.Select(r => r.Name).OrderBy(n => n).ToListAsync());
+        Assert.Equal(10, await db.Users.CountAsync(u => u.UserName.StartsWith("demo.")));
+        Assert.Equal(SampleDataGenerator.GetSampleModuleIds(), await db.Modules.OrderBy(m => m.SequenceOrder).Select(m => m.Id).ToListAsync());
+        Assert.Equal(3, await db.Questions.CountAsync(q => q.TestId == PreloadedData.SampleTestId));
+        Assert.True(await db.Answers.AnyAsync(a => a.IsCorrect));
+        Assert.Equal(6, await db.Enrollments.CountAsync(e => e.CourseId == PreloadedData.DemoCourseId));
+
+        var response = await factory.CreateClient().GetAsync("/api/StudentGroup/public");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task EveryResponse_CarriesTheCorrelationId_GivenOrNew()
+    {
+        var client = factory.CreateClient();
+        var anonymous = await client.GetAsync("/api/Course");
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        Assert.True(Guid.TryParse(anonymous.Headers.GetValues("X-Correlation-ID").Single(), out _));
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "/api/whatsapp/ping");
+        request.Headers.Add("X-Correlation-ID", "trace-42");
+        var ping = await client.SendAsync(request);
+        Assert.Equal("trace-42", ping.Headers.GetValues("X-Correlation-ID").Single());
+    }
+
+    [Fact]
+    public async Task HandlerException_ReachesTheClientAsTheJsonErrorBody()
+    {
+        // Twilio:EnableWhatsApp is false in the shipped settings: the webhook throws by design.
+        var response = await factory.CreateClient().PostAsync("/api/whatsapp/webhook",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["From"] = "whatsapp:+15550000003", ["Body"] = "hi" }));
+
+        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(409, body.GetProperty("statusCode").GetInt32());
+        Assert.Equal(response.Headers.GetValues("X-Correlation-ID").Single(), body.GetProperty("correlationId").GetString());
+    }
+
+    [Fact]
+    public async Task RequestLog_MasksPasswords()
+    {
+        await factory.CreateClient().PostAsJsonAsync("/api/auth/login", new { username = "demo.student5", password = "Secret-123" });
+
+        var requestLog = factory.Logs.Where(l => l.Contains("HTTP Request: POST") && l.Contains("/api/auth/login")).ToList();
+        Assert.Contains(requestLog, l => l.Contains("\"password\":\"***\"", StringComparison.OrdinalIgnoreCase));
+        Assert.DoesNotContain(factory.Logs, l => l.Contains("Secret-123"));
+    }
+}
