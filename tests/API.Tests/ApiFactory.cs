@@ -65,3 +65,11 @@ public class ApiFactory : WebApplicationFactory<Program>
 
 [CollectionDefinition("api")]
 public class ApiCollection : ICollectionFixture<ApiFactory>;
+
+public static class HttpJson
+{
+    public static async Task<JsonElement> Json(this HttpResponseMessage response) =>
+        await response.Content.ReadFromJsonAsync<JsonElement>();
+
+    public static string Str(this JsonElement element, string name) => element.GetProperty(name).ToString();
+}

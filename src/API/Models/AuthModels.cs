@@ -8,7 +8,6 @@ namespace API.Contracts
     public class LoginRequest
     {
         [Required]
-        [EmailAddress]
         public string Username { get; set; }
 
         [Required]
