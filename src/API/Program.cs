@@ -51,6 +51,13 @@ builder.Services.AddScoped<ClientInformationRepository>();
 builder.Services.AddScoped<IActivityLogService, ActivityLogService>();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddHttpClient();
+builder.Services.AddHttpClient("openai", client => client.DefaultRequestHeaders.Authorization =
+    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", config[$"{OpenAIOptions.SectionName}:ApiKey"]));
+builder.Services.AddHttpClient("claude", client =>
+{
+    client.DefaultRequestHeaders.Add("x-api-key", config[$"{ClaudeOptions.SectionName}:ApiKey"]);
+    client.DefaultRequestHeaders.Add("anthropic-version", "2023-06-01");
+});
 
 // Registration sessions live in memory across messages.
 builder.Services.AddSingleton<IWhatsAppRegistrationService, WhatsAppRegistrationService>();

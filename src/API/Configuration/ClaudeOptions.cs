@@ -7,4 +7,5 @@ public sealed class ClaudeOptions
     public string ApiKey { get; set; } = string.Empty;
     public string Model { get; set; } = "claude-sonnet-4-5";
     public int MaxTokens { get; set; } = 1000;
+    public string ApiUrl { get; set; } = "https://api.anthropic.com/v1/messages";
 }

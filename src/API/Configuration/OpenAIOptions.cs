@@ -8,4 +8,5 @@ public sealed class OpenAIOptions
     public string Model { get; set; } = "gpt-5-nano";
     public int MaxTokens { get; set; } = 1000;
     public double Temperature { get; set; } = 0.7;
+    public string ApiUrl { get; set; } = "https://api.openai.com/v1/responses";
 }

@@ -24,9 +24,6 @@ namespace API.WhatsApp
         private readonly WhatsAppAIOptions _aiOptions;
         private readonly ILogger<WhatsAppAIService> _logger;
 
-        private const string OpenAIApiUrl = "https://api.openai.com/v1/responses";
-        private const string ClaudeApiUrl = "https://api.anthropic.com/v1/messages";
-
         public WhatsAppAIService(
             IInstructorRepository instructorRepository,
             ICourseRepository courseRepository,
@@ -238,7 +235,7 @@ namespace API.WhatsApp
             var json = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
 
             var client = _httpClientFactory.CreateClient("openai");
-            var response = await client.PostAsync(OpenAIApiUrl, json);
+            var response = await client.PostAsync(_openAiOptions.ApiUrl, json);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -278,7 +275,7 @@ namespace API.WhatsApp
             var json = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
 
             var client = _httpClientFactory.CreateClient("claude");
-            var response = await client.PostAsync(ClaudeApiUrl, json);
+            var response = await client.PostAsync(_claudeOptions.ApiUrl, json);
 
             if (!response.IsSuccessStatusCode)
             {
