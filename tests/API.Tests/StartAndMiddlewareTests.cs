@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using API.Services;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 
 namespace API.Tests;
@@ -63,5 +64,15 @@ public class StartAndMiddlewareTests(ApiFactory factory)
         var requestLog = factory.Logs.Where(l => l.Contains("HTTP Request: POST") && l.Contains("/api/auth/login")).ToList();
         Assert.Contains(requestLog, l => l.Contains("\"password\":\"***\"", StringComparison.OrdinalIgnoreCase));
         Assert.DoesNotContain(factory.Logs, l => l.Contains("Secret-123"));
+    }
+
+    [Fact]
+    public async Task RequestsOverTheThreshold_AreLoggedAsSlow()
+    {
+        var host = factory.WithWebHostBuilder(builder => builder.UseSetting("Performance:SlowRequestThresholdMs", "-1"));
+
+        await host.CreateClient().GetAsync("/api/whatsapp/ping");
+
+        Assert.Contains(factory.Logs, l => l.StartsWith("Warning: SLOW REQUEST DETECTED") && l.Contains("/api/whatsapp/ping"));
     }
 }
