@@ -8,6 +8,7 @@ using DataLayer.Interfaces;
 using DataLayer.Services;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -93,7 +94,7 @@ using (var scope = app.Services.CreateScope())
 {
     var context = scope.ServiceProvider.GetRequiredService<OnlineEducationContext>();
     context.Database.EnsureCreated();
-    if (config.GetValue<bool>($"{DevelopmentFeaturesOptions.SectionName}:EnablePreloadedData"))
+    if (scope.ServiceProvider.GetRequiredService<IOptions<DevelopmentFeaturesOptions>>().Value.EnablePreloadedData)
     {
         PreloadedData.Seed(context);
     }
