@@ -47,7 +47,5 @@ public class OnlineEducationContext : DbContext
         modelBuilder.Entity<Answer>().HasOne<Question>().WithMany().HasForeignKey(a => a.QuestionId);
         modelBuilder.Entity<AssessmentAnswer>().HasOne<TestAttempt>().WithMany().HasForeignKey(a => a.TestAttemptId);
         modelBuilder.Entity<AssessmentAnswer>().HasOne<Question>().WithMany().HasForeignKey(a => a.QuestionId);
-
-        modelBuilder.Entity<PreAuthToken>().HasIndex(t => t.Token).IsUnique();
     }
 }
