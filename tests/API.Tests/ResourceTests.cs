@@ -129,11 +129,14 @@ public class ResourceTests(ApiFactory factory)
 
         Assert.Equal(HttpStatusCode.NotFound, (await instructor.PostAsJsonAsync("/api/GroupCourseEnrollment", new { studentGroupId = Guid.NewGuid(), courseId = course })).StatusCode);
         var enrollment = await Create(instructor, "/api/GroupCourseEnrollment", new { studentGroupId = groupId, courseId = course });
+        var ended = new { id = enrollment.Str("id"), studentGroupId = groupId, courseId = course, isActive = false };
+        Assert.Equal(HttpStatusCode.OK, (await instructor.PutAsJsonAsync($"/api/GroupCourseEnrollment/{ended.id}", ended)).StatusCode);
+        var again = await Create(instructor, "/api/GroupCourseEnrollment", new { studentGroupId = groupId, courseId = course });
         Assert.Equal(HttpStatusCode.BadRequest, (await instructor.PostAsJsonAsync("/api/GroupCourseEnrollment", new { studentGroupId = groupId, courseId = course })).StatusCode);
 
         Assert.Equal(1, Count(await GetJson(instructor, $"/api/GroupCourseEnrollment/course/{course}")));
         Assert.Equal(1, Count(await GetJson(instructor, $"/api/GroupCourseEnrollment/group/{groupId}")));
-        Assert.Equal(enrollment.Str("id"), (await GetJson(instructor, $"/api/GroupCourseEnrollment/group/{groupId}/course/{course}")).Str("id"));
+        Assert.Equal(again.Str("id"), (await GetJson(instructor, $"/api/GroupCourseEnrollment/group/{groupId}/course/{course}")).Str("id"));
 
         var student = await factory.LoginAsync("demo.student1");
         Assert.Equal(HttpStatusCode.Forbidden, (await student.PostAsJsonAsync("/api/GroupCourseEnrollment", new { studentGroupId = groupId, courseId = Guid.NewGuid() })).StatusCode);
@@ -261,11 +264,18 @@ public class ResourceTests(ApiFactory factory)
         Assert.Equal(1, await GroupCount());
         Assert.Equal(1, Count(await GetJson(client, $"/api/StudentGroupMember/group/{groupId}/active")));
 
+        var left = new { id = secondId, studentGroupId = groupId, studentId = second.Str("studentId"), status = "Suspended", isActive = false };
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudentGroupMember/{secondId}", left)).StatusCode);
+        var rejoined = await Create(client, "/api/StudentGroupMember", new { studentGroupId = groupId, studentId = left.studentId });
+        var twice = await client.PostAsJsonAsync("/api/StudentGroupMember", new { studentGroupId = groupId, studentId = left.studentId });
+        Assert.Contains("already a member", await twice.Content.ReadAsStringAsync());
+        Assert.Equal(rejoined.Str("id"), (await GetJson(client, $"/api/StudentGroupMember/group/{groupId}/student/{left.studentId}")).Str("id"));
+
         Assert.Equal(pending.Str("id"), (await GetJson(client, $"/api/StudentGroupMember/group/{groupId}/student/{Student1}")).Str("id"));
         Assert.Contains((await GetJson(client, $"/api/StudentGroupMember/student/{Student1}")).EnumerateArray(), m => m.Str("id") == pending.Str("id"));
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/StudentGroupMember/{pending.Str("id")}")).StatusCode);
         Assert.Equal(0, await GroupCount());
-        Assert.Equal(1, Count(await GetJson(client, $"/api/StudentGroupMember/group/{groupId}")));
+        Assert.Equal(2, Count(await GetJson(client, $"/api/StudentGroupMember/group/{groupId}")));
     }
 
     [Fact]
@@ -344,7 +354,7 @@ public class ResourceTests(ApiFactory factory)
         var other = await Create(client, "/api/ClientInformation", new { name = "Other", clientInformationCode = "OTHER-CODE", domain = "other.test" });
         var otherId = other.Str("id");
 
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/api/ClientInformation", new { name = "X", clientInformationCode = PreloadedData.DefaultJoiningCode })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/api/ClientInformation", new { name = "X", clientInformationCode = "other-code" })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/api/ClientInformation", new { name = "X", domain = "other.test" })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PutAsJsonAsync($"/api/ClientInformation/{otherId}",
             new { id = otherId, name = "Other", clientInformationCode = PreloadedData.DefaultJoiningCode })).StatusCode);

@@ -77,17 +77,19 @@ public class WhatsAppTests(ApiFactory factory)
     {
         var client = factory.WhatsAppHost().CreateClient();
         const string phone = "+15557770001";
+        var admin = await factory.LoginAsync("demo.admin");
+        var acme = await (await admin.PostAsJsonAsync("/api/ClientInformation", new { name = "Acme", clientInformationCode = "acme2026" })).Json();
 
         Assert.Contains("Full Name", await MessageAsync(client, phone, "hello"));
         Assert.Contains("Email", await MessageAsync(client, phone, "Thandi Mokoena"));
         Assert.Contains("Occupation", await MessageAsync(client, phone, "thandi@example.com"));
         Assert.Contains("Joining Code", await MessageAsync(client, phone, "Nurse"));
-        Assert.Contains("Welcome, Thandi", await MessageAsync(client, phone, PreloadedData.DefaultJoiningCode.ToLowerInvariant()));
+        Assert.Contains("Welcome, Thandi", await MessageAsync(client, phone, "acme2026"));
 
         using var db = factory.NewContext();
         var user = await db.Users.SingleAsync(u => u.PhoneNumber == phone);
         Assert.Equal("thandi.mokoena", user.UserName);
-        Assert.Equal(PreloadedData.DefaultClientId, user.ClientInformationId);
+        Assert.Equal(acme.Str("id"), user.ClientInformationId.ToString());
         Assert.Equal("Student", (await db.Roles.SingleAsync(r => r.Id == user.RoleId)).Name);
         Assert.Equal("Nurse", (await db.UserProfiles.SingleAsync(p => p.UserId == user.Id)).Occupation);
 

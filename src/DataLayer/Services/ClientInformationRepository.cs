@@ -9,7 +9,7 @@ public class ClientInformationRepository(OnlineEducationContext context) : CrudR
         await Set.AsNoTracking().Where(c => c.IsActive).ToListAsync();
 
     public async Task<ClientInformation?> GetByCodeAsync(string code) =>
-        await Set.AsNoTracking().FirstOrDefaultAsync(c => c.ClientInformationCode == code);
+        await Set.AsNoTracking().FirstOrDefaultAsync(c => c.ClientInformationCode!.ToUpper() == code.ToUpper());
 
     public async Task<ClientInformation?> GetByDomainAsync(string domain) =>
         await Set.AsNoTracking().FirstOrDefaultAsync(c => c.Domain == domain);
@@ -33,7 +33,7 @@ public class ClientInformationRepository(OnlineEducationContext context) : CrudR
         await Set.AsNoTracking().Where(c => c.SubscriptionTier == tier).ToListAsync();
 
     public Task<bool> ClientInformationCodeExistsAsync(string code, Guid? excludeId = null) =>
-        Set.AnyAsync(c => c.ClientInformationCode == code && c.Id != excludeId);
+        Set.AnyAsync(c => c.ClientInformationCode!.ToUpper() == code.ToUpper() && c.Id != excludeId);
 
     public Task<bool> DomainExistsAsync(string domain, Guid? excludeId = null) =>
         Set.AnyAsync(c => c.Domain == domain && c.Id != excludeId);

@@ -13,5 +13,6 @@ public class GroupCourseEnrollmentRepository(OnlineEducationContext context) : C
         await Set.AsNoTracking().Where(e => e.StudentGroupId == studentGroupId && e.IsActive).ToListAsync();
 
     public async Task<GroupCourseEnrollment?> GetByGroupAndCourseAsync(Guid studentGroupId, Guid courseId) =>
-        await Set.AsNoTracking().FirstOrDefaultAsync(e => e.StudentGroupId == studentGroupId && e.CourseId == courseId);
+        await Set.AsNoTracking().Where(e => e.StudentGroupId == studentGroupId && e.CourseId == courseId)
+            .OrderByDescending(e => e.IsActive).FirstOrDefaultAsync();
 }

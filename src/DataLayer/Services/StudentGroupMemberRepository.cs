@@ -22,7 +22,7 @@ public class StudentGroupMemberRepository(OnlineEducationContext context) : Crud
         await Set.AsNoTracking().Where(m => m.StudentId == studentId).ToListAsync();
 
     public async Task<StudentGroupMember?> GetByGroupAndStudentAsync(Guid studentGroupId, Guid studentId) =>
-        await InGroup(studentGroupId).FirstOrDefaultAsync(m => m.StudentId == studentId);
+        await InGroup(studentGroupId).Where(m => m.StudentId == studentId).OrderByDescending(m => m.IsActive).FirstOrDefaultAsync();
 
     public Task<int> GetMemberCountAsync(Guid studentGroupId) =>
         InGroup(studentGroupId).CountAsync(m => m.IsActive && m.Status == "Active");
