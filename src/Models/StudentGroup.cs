@@ -3,6 +3,7 @@ namespace Models;
 public class StudentGroup
 {
     public Guid Id { get; set; }
+    public string? Name { get; set; }
     public Guid? CourseId { get; set; }
     public Guid? ModuleId { get; set; }
     public Guid? InstructorId { get; set; }

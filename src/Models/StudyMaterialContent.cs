@@ -4,4 +4,5 @@ public class StudyMaterialContent
 {
     public Guid Id { get; set; }
     public Guid StudyMaterialId { get; set; }
+    public string? Content { get; set; }
 }

@@ -51,9 +51,10 @@ public class ResourceTests(ApiFactory factory)
         var client = await factory.LoginAsync("demo.admin");
         var student = Guid.NewGuid();
         var older = await Create(client, "/api/AnalyticsCache", new { entityType = "Student", entityId = student });
-        var newer = await Create(client, "/api/AnalyticsCache", new { entityType = "Student", entityId = student, expiresAt = DateTime.UtcNow.AddDays(1) });
+        var newer = await Create(client, "/api/AnalyticsCache", new { entityType = "Student", entityId = student, data = "{\"score\":9}", expiresAt = DateTime.UtcNow.AddDays(1) });
 
-        Assert.Equal(newer.Str("id"), (await GetJson(client, $"/api/AnalyticsCache/student/{student}")).Str("id"));
+        var current = await GetJson(client, $"/api/AnalyticsCache/student/{student}");
+        Assert.Equal((newer.Str("id"), "{\"score\":9}"), (current.Str("id"), current.Str("data")));
         using (var db = factory.NewContext())
             Assert.False((await db.AnalyticsCache.FindAsync(Guid.Parse(older.Str("id"))))!.IsActive);
 
@@ -89,9 +90,10 @@ public class ResourceTests(ApiFactory factory)
     {
         var client = await factory.LoginAsync("demo.student1");
         var student = Guid.NewGuid();
-        var first = await Create(client, "/api/CourseChat", new { courseId = CourseId, studentId = student });
+        var first = await Create(client, "/api/CourseChat", new { courseId = CourseId, studentId = student, message = "When is the quiz?" });
         await Create(client, "/api/CourseChat", new { courseId = CourseId, studentId = student });
         var history = $"/api/CourseChat/course/{CourseId}/student/{student}";
+        Assert.Contains((await GetJson(client, history)).EnumerateArray(), c => c.Str("message") == "When is the quiz?");
         Assert.Equal(2, Count(await GetJson(client, history)));
 
         await client.DeleteAsync($"/api/CourseChat/{first.Str("id")}");
@@ -147,12 +149,12 @@ public class ResourceTests(ApiFactory factory)
     {
         var client = await factory.LoginAsync("demo.student1");
         var course = Guid.NewGuid();
-        var message = await Create(client, "/api/InstructorChatMessage", new { instructorUserId = Instructor1, studentId = Student1, courseId = course, senderRole = "Student" });
+        var message = await Create(client, "/api/InstructorChatMessage", new { instructorUserId = Instructor1, studentId = Student1, courseId = course, senderRole = "Student", message = "Can I resit?" });
         var id = message.Str("id");
         Assert.True(message.GetProperty("isReadByStudent").GetBoolean());
         Assert.False(message.GetProperty("isReadByInstructor").GetBoolean());
 
-        Assert.Equal(1, Count(await GetJson(client, $"/api/InstructorChatMessage/conversation/{Instructor1}/{Student1}/{course}")));
+        Assert.Equal("Can I resit?", (await GetJson(client, $"/api/InstructorChatMessage/conversation/{Instructor1}/{Student1}/{course}"))[0].Str("message"));
         Assert.Contains((await GetJson(client, $"/api/InstructorChatMessage/instructor/{Instructor1}")).EnumerateArray(), m => m.Str("id") == id);
         Assert.Contains((await GetJson(client, $"/api/InstructorChatMessage/student/{Student1}")).EnumerateArray(), m => m.Str("id") == id);
 
@@ -200,13 +202,14 @@ public class ResourceTests(ApiFactory factory)
     {
         var client = await factory.LoginAsync("demo.student1");
         var user = Guid.NewGuid();
-        var single = await Create(client, "/api/Notification", new { userId = user });
+        var single = await Create(client, "/api/Notification", new { userId = user, message = "Quiz tomorrow" });
         var bulk = await client.PostAsJsonAsync("/api/Notification/bulk", new[] { new { userId = user }, new { userId = user } });
         Assert.Equal(2, (await bulk.Json()).GetInt32());
 
         Assert.Equal(2, Count(await GetJson(client, $"/api/Notification/user/{user}?take=2")));
         Assert.Equal(3, (await GetJson(client, $"/api/Notification/user/{user}/unreadcount")).GetInt32());
         Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync($"/api/Notification/{single.Str("id")}/read", null)).StatusCode);
+        Assert.Equal("Quiz tomorrow", (await GetJson(client, $"/api/Notification/{single.Str("id")}")).Str("message"));
         Assert.Equal(2, Count(await GetJson(client, $"/api/Notification/user/{user}/unread")));
         Assert.Equal(2, (await (await client.PutAsync($"/api/Notification/user/{user}/readall", null)).Json()).GetInt32());
         Assert.Equal(0, (await GetJson(client, $"/api/Notification/user/{user}/unreadcount")).GetInt32());
@@ -220,13 +223,13 @@ public class ResourceTests(ApiFactory factory)
     {
         var client = await factory.LoginAsync("demo.instructor1");
         var course = Guid.NewGuid();
-        var group = await Create(client, "/api/StudentGroup", new { courseId = course, moduleId = ModuleId, instructorId = Instructor1, createdBy = Instructor1, isPublic = true });
+        var group = await Create(client, "/api/StudentGroup", new { name = "Evening cohort", courseId = course, moduleId = ModuleId, instructorId = Instructor1, createdBy = Instructor1, isPublic = true });
         var id = group.Str("id");
 
         Assert.Equal(1, Count(await GetJson(client, $"/api/StudentGroup/course/{course}")));
         foreach (var query in new[] { $"module/{ModuleId}", $"instructor/{Instructor1}", $"creator/{Instructor1}", "active" })
             Assert.Contains((await GetJson(client, $"/api/StudentGroup/{query}")).EnumerateArray(), g => g.Str("id") == id);
-        Assert.Contains((await GetJson(factory.CreateClient(), "/api/StudentGroup/public")).EnumerateArray(), g => g.Str("id") == id);
+        Assert.Contains((await GetJson(factory.CreateClient(), "/api/StudentGroup/public")).EnumerateArray(), g => g.Str("id") == id && g.Str("name") == "Evening cohort");
 
         var updated = await client.PutAsJsonAsync($"/api/StudentGroup/{id}", new { id, courseId = course, createdBy = Instructor1, isPublic = false });
         Assert.False((await updated.Json()).GetProperty("isPublic").GetBoolean());
@@ -288,13 +291,13 @@ public class ResourceTests(ApiFactory factory)
         Assert.Equal(1, Count(await GetJson(client, $"/api/StudyMaterial/ByTitle/{title}")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudyMaterial/{materialId}", new { id = materialId, moduleId = ModuleId, title })).StatusCode);
 
-        var content = await Create(client, "/api/StudyMaterialContent", new { studyMaterialId = materialId });
+        var content = await Create(client, "/api/StudyMaterialContent", new { studyMaterialId = materialId, content = "Chapter 1" });
         var contentId = content.Str("id");
-        Assert.Equal(contentId, (await GetJson(client, $"/api/StudyMaterialContent/bymaterial/{materialId}")).Str("id"));
-        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudyMaterialContent/{contentId}", new { id = contentId, studyMaterialId = materialId })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudyMaterialContent/{contentId}", new { id = contentId, studyMaterialId = materialId, content = "Chapter 1 v2" })).StatusCode);
+        Assert.Equal("Chapter 1 v2", (await GetJson(client, $"/api/StudyMaterialContent/bymaterial/{materialId}")).Str("content"));
 
-        var page = await Create(client, "/api/StudyMaterialPage", new { studyMaterialContentId = contentId });
-        Assert.Equal(page.Str("id"), (await GetJson(client, $"/api/StudyMaterialPage/bycontent/{contentId}"))[0].Str("id"));
+        var page = await Create(client, "/api/StudyMaterialPage", new { studyMaterialContentId = contentId, content = "Page one" });
+        Assert.Equal("Page one", (await GetJson(client, $"/api/StudyMaterialPage/bycontent/{contentId}"))[0].Str("content"));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/StudyMaterialPage/{page.Str("id")}")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/StudyMaterialContent/{contentId}")).StatusCode);
