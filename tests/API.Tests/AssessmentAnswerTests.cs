@@ -60,6 +60,7 @@ public class AssessmentAnswerTests(ApiFactory factory)
         Assert.Single((await (await client.GetAsync($"/api/AssessmentAnswer/attempt/{attemptId}")).Json()).EnumerateArray());
         Assert.Single((await (await client.GetAsync($"/api/AssessmentAnswer/attempt/{attemptId}/type/MultipleChoice")).Json()).EnumerateArray());
         Assert.Equal(updated.Str("id"), (await (await client.GetAsync($"/api/AssessmentAnswer/attempt/{attemptId}/question/{questionId}")).Json()).Str("id"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/AssessmentAnswer")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/AssessmentAnswer/{updated.Str("id")}")).StatusCode);
     }
 
@@ -75,6 +76,8 @@ public class AssessmentAnswerTests(ApiFactory factory)
         var wrong = await AnswerAsync(client, attemptId, blank, "FillInBlank", "linker");
         Assert.Equal((false, 0m), Verdict(wrong));
         Assert.StartsWith("Expected answer: Compiler", wrong.Str("instructorFeedback"));
+        var rightAgain = await AnswerAsync(client, attemptId, blank, "FillInBlank", "compiler");
+        Assert.Equal(((true, 4m), JsonValueKind.Null), (Verdict(rightAgain), rightAgain.GetProperty("instructorFeedback").ValueKind));
     }
 
     [Fact]
@@ -105,14 +108,17 @@ public class AssessmentAnswerTests(ApiFactory factory)
         var json = JsonSerializer.Serialize(new[] { new { LeftItem = "HTML", SelectedRight = "Structure" }, new { LeftItem = "CSS", SelectedRight = "styling" } });
         Assert.Equal((true, 6m), Verdict(await AnswerAsync(client, attemptId, questionId, "Matching", json)));
         Assert.Equal((false, 3m), Verdict(await AnswerAsync(client, attemptId, questionId, "Matching", "HTML:structure,CSS:logic")));
+        Assert.Equal((false, 3m), Verdict(await AnswerAsync(client, attemptId, questionId, "Matching", "HTML:structure,HTML:structure")));
     }
 
     [Fact]
-    public async Task Essay_IsLeftUnmarked_AndAManualGradeIsKeptWhenTheAnswerChanges()
+    public async Task Essay_IsLeftUnmarked_EvenWithMarksInTheBody_AndAManualGradeIsKeptWhenTheAnswerChanges()
     {
         var (client, attemptId) = await NewAttemptAsync();
         var essay = await NewQuestionAsync("Essay", 15, true, new Answer { AnswerText = "Rubric" });
-        Assert.Equal(((bool?)null, (decimal?)null), Verdict(await AnswerAsync(client, attemptId, essay, "Essay", "Polymorphism is...")));
+        var selfMarked = await client.PostAsJsonAsync("/api/AssessmentAnswer",
+            new { testAttemptId = attemptId, questionId = essay, questionType = "Essay", answerText = "Polymorphism is...", isCorrect = true, marksObtained = 15 });
+        Assert.Equal(((bool?)null, (decimal?)null), Verdict(await selfMarked.Json()));
 
         var trueFalse = await NewQuestionAsync("TrueFalse", 3, false, new Answer { AnswerText = "True", IsCorrect = true });
         var saved = await AnswerAsync(client, attemptId, trueFalse, "TrueFalse", "False");

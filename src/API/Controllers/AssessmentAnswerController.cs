@@ -53,6 +53,7 @@ namespace API.Controllers
         // Returns all answers across all attempts.
         // Use GetByAttempt or GetByAttemptAndQuestion for targeted queries.
         [HttpGet]
+        [Authorize(Roles = "Admin,Instructor")]
         [ProducesResponseType(typeof(IEnumerable<AssessmentAnswer>), 200)]
         public async Task<IActionResult> GetAll()
         {
@@ -166,6 +167,8 @@ namespace API.Controllers
                 {
                     answer.CreatedAt = DateTime.UtcNow;
                     answer.UpdatedAt = DateTime.UtcNow;
+                    answer.IsCorrect = null;        // marks come from the server, never the body
+                    answer.MarksObtained = null;
 
                     await MarkFromAnswerTable(answer);
 
@@ -258,7 +261,7 @@ namespace API.Controllers
             answer.IsCorrect = result.IsCorrect;
             answer.MarksObtained = result.MarksObtained;
             answer.GradedAt = DateTime.UtcNow;
-            answer.InstructorFeedback ??= result.Feedback;
+            answer.InstructorFeedback = result.Feedback;
 
             _logger.LogInformation(
                 "Marked {Type} question {QuestionId}: IsCorrect={IsCorrect}, Marks={Marks}/{Total}",
@@ -398,6 +401,7 @@ namespace API.Controllers
 
             int correctCount = 0;
             int total = expectedDict.Count;
+            var matchedLefts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // a pair repeated counts once
 
             foreach (var sub in submitted)
             {
@@ -406,7 +410,7 @@ namespace API.Controllers
                     if (string.Equals(
                         sub.SelectedRight?.Trim(),
                         expectedRight.Trim(),
-                        StringComparison.OrdinalIgnoreCase))
+                        StringComparison.OrdinalIgnoreCase) && matchedLefts.Add(sub.LeftItem!))
                     {
                         correctCount++;
                     }
