@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using API.Middleware;
 using API.Services;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace API.Tests;
 
@@ -54,6 +57,21 @@ public class StartAndMiddlewareTests(ApiFactory factory)
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(409, body.GetProperty("statusCode").GetInt32());
         Assert.Equal(response.Headers.GetValues("X-Correlation-ID").Single(), body.GetProperty("correlationId").GetString());
+    }
+
+    [Fact]
+    public async Task RequestLogging_HandsTheResponseStreamBack_WhenALaterStepThrows()
+    {
+        var context = new DefaultHttpContext();
+        var original = new MemoryStream();
+        context.Response.Body = original;
+        var middleware = new RequestResponseLoggingMiddleware(_ => throw new InvalidOperationException("boom"),
+            NullLogger<RequestResponseLoggingMiddleware>.Instance);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => middleware.InvokeAsync(context));
+
+        Assert.Same(original, context.Response.Body);
+        await context.Response.WriteAsync("error body");   // as an outer error handler writes its response
     }
 
     [Fact]

@@ -62,9 +62,10 @@ public class RequestResponseLoggingMiddleware
             }
             finally
             {
-                // Copy the response body back to the original stream
+                // Copy the response body back to the original stream, and hand that stream back
                 responseBody.Seek(0, SeekOrigin.Begin);
                 await responseBody.CopyToAsync(originalBodyStream);
+                context.Response.Body = originalBodyStream;
             }
         }
     }
