@@ -52,7 +52,7 @@ public class AuthTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task Register_CreatesAnActiveStudent()
+    public async Task Register_CreatesAnActiveStudent_WhoLogsInWithTheirHashedPassword()
     {
         var response = await factory.CreateClient().PostAsJsonAsync("/api/auth/register",
             new { username = "reg.student", email = "reg.student@example.com", password = "secret1", confirmPassword = "secret1" });
@@ -63,6 +63,10 @@ public class AuthTests(ApiFactory factory)
         var user = await db.Users.SingleAsync(u => u.Id == userId);
         Assert.True(user.IsActive);
         Assert.Equal("Student", (await db.Roles.SingleAsync(r => r.Id == user.RoleId)).Name);
+        Assert.True(BCrypt.Net.BCrypt.Verify("secret1", user.PasswordHash));
+
+        var login = await factory.CreateClient().PostAsJsonAsync("/api/auth/login", Credentials("reg.student", "secret1"));
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
     }
 
     [Fact]

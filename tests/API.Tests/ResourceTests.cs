@@ -86,15 +86,27 @@ public class ResourceTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task CourseChat_PostHistorySoftDeleteAndClear()
+    public async Task CourseChat_PostHistorySoftDeleteAndClear_OnlyTheStudentOrAnAdmin()
     {
         var client = await factory.LoginAsync("demo.student1");
-        var student = Guid.NewGuid();
+        var student = Student1;
         var first = await Create(client, "/api/CourseChat", new { courseId = CourseId, studentId = student, message = "When is the quiz?" });
         await Create(client, "/api/CourseChat", new { courseId = CourseId, studentId = student });
         var history = $"/api/CourseChat/course/{CourseId}/student/{student}";
         Assert.Contains((await GetJson(client, history)).EnumerateArray(), c => c.Str("message") == "When is the quiz?");
         Assert.Equal(2, Count(await GetJson(client, history)));
+
+        var other = await factory.LoginAsync("demo.student2");
+        var firstId = first.Str("id");
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync(history)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/CourseChat")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.DeleteAsync(history)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PutAsJsonAsync($"/api/CourseChat/{firstId}", new { id = firstId, courseId = CourseId, studentId = PreloadedData.DemoUserId(6), message = "x" })).StatusCode);
+        var createdAt = (await GetJson(client, $"/api/CourseChat/{firstId}")).Str("createdAt");
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync($"/api/CourseChat/{firstId}", new { id = firstId, courseId = CourseId, studentId = Guid.NewGuid(), message = "When is the test?" })).StatusCode);
+        var edited = await GetJson(client, $"/api/CourseChat/{firstId}");
+        Assert.Equal((student.ToString(), "When is the test?", createdAt), (edited.Str("studentId"), edited.Str("message"), edited.Str("createdAt")));
+        Assert.Contains((await GetJson(await factory.LoginAsync("demo.admin"), "/api/CourseChat")).EnumerateArray(), c => c.Str("id") == firstId);
 
         await client.DeleteAsync($"/api/CourseChat/{first.Str("id")}");
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/CourseChat/{first.Str("id")}")).StatusCode);
@@ -145,7 +157,7 @@ public class ResourceTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task InstructorChatMessage_PostConversationReadFlagsAndSoftDelete()
+    public async Task InstructorChatMessage_PostConversationReadFlagsAndSoftDelete_ByItsParticipants()
     {
         var client = await factory.LoginAsync("demo.student1");
         var course = Guid.NewGuid();
@@ -161,6 +173,11 @@ public class ResourceTests(ApiFactory factory)
         await client.PutAsync($"/api/InstructorChatMessage/markread-conversation?instructorUserId={Instructor1}&studentId={Student1}&courseId={course}&readerRole=Instructor", null);
         Assert.True((await GetJson(client, $"/api/InstructorChatMessage/{id}")).GetProperty("isReadByInstructor").GetBoolean());
         Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync($"/api/InstructorChatMessage/{id}/markread?readerRole=Student", null)).StatusCode);
+
+        var other = await factory.LoginAsync("demo.student2");
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("/api/InstructorChatMessage")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsJsonAsync("/api/InstructorChatMessage", new { instructorUserId = Instructor1, studentId = Student1, courseId = course, senderRole = "Instructor", message = "No." })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.DeleteAsync($"/api/InstructorChatMessage/{id}")).StatusCode);
 
         await client.DeleteAsync($"/api/InstructorChatMessage/{id}");
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/InstructorChatMessage/{id}")).StatusCode);
@@ -198,9 +215,9 @@ public class ResourceTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task Notification_UnreadCountsFollowReadMarks()
+    public async Task Notification_UnreadCountsFollowReadMarks_AndAreTheUsersOwn()
     {
-        var client = await factory.LoginAsync("demo.student1");
+        var client = await factory.LoginAsync("demo.admin");
         var user = Guid.NewGuid();
         var single = await Create(client, "/api/Notification", new { userId = user, message = "Quiz tomorrow" });
         var bulk = await client.PostAsJsonAsync("/api/Notification/bulk", new[] { new { userId = user }, new { userId = user } });
@@ -213,6 +230,9 @@ public class ResourceTests(ApiFactory factory)
         Assert.Equal(2, Count(await GetJson(client, $"/api/Notification/user/{user}/unread")));
         Assert.Equal(2, (await (await client.PutAsync($"/api/Notification/user/{user}/readall", null)).Json()).GetInt32());
         Assert.Equal(0, (await GetJson(client, $"/api/Notification/user/{user}/unreadcount")).GetInt32());
+        var student = await factory.LoginAsync("demo.student1");
+        Assert.Equal(HttpStatusCode.Forbidden, (await student.GetAsync($"/api/Notification/user/{user}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await student.GetAsync($"/api/Notification/user/{Student1}/unread")).StatusCode);
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/Notification/{single.Str("id")}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync($"/api/Notification/{single.Str("id")}/read", null)).StatusCode);
@@ -291,6 +311,8 @@ public class ResourceTests(ApiFactory factory)
         Assert.Equal(1, Count(await GetJson(client, $"/api/StudyMaterial/ByTitle/{title}")));
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudyMaterial/{materialId}", new { id = materialId, moduleId = ModuleId, title })).StatusCode);
 
+        var student = await factory.LoginAsync("demo.student1");
+        Assert.Equal(HttpStatusCode.Forbidden, (await student.PostAsJsonAsync("/api/StudyMaterialContent", new { studyMaterialId = materialId, content = "Mine" })).StatusCode);
         var content = await Create(client, "/api/StudyMaterialContent", new { studyMaterialId = materialId, content = "Chapter 1" });
         var contentId = content.Str("id");
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/StudyMaterialContent/{contentId}", new { id = contentId, studyMaterialId = materialId, content = "Chapter 1 v2" })).StatusCode);
@@ -369,24 +391,30 @@ public class ResourceTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task TestAttempt_CrudAndQueries_WriteActivityLogRowsForEachStatusChange()
+    public async Task TestAttempt_CrudAndQueries_WriteActivityLogRowsForEachStatusChange_GradedByStaffOnly()
     {
-        var client = await factory.LoginAsync("demo.student1");
-        var student = Guid.NewGuid();
+        var client = await factory.LoginAsync("demo.student6");
+        var student = PreloadedData.DemoUserId(10);
         var attempt = await Create(client, "/api/TestAttempt", new { testId = PreloadedData.SampleTestId, studentId = student, attemptNumber = 1, attemptDate = "2026-12-01T09:00:00" });
         var id = attempt.Str("id");
         Assert.Equal(id, (await GetJson(client, $"/api/TestAttempt/inprogress/{student}/{PreloadedData.SampleTestId}")).Str("id"));
 
-        object Body(string status) => new { id, testId = PreloadedData.SampleTestId, studentId = student, attemptNumber = 1, status, score = 5 };
-        foreach (var status in new[] { "PendingMarking", "Completed", "Abandoned" })
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/TestAttempt/{id}", Body(status))).StatusCode);
+        object Body(string status, int? score = null) => new { id, testId = PreloadedData.SampleTestId, studentId = student, attemptNumber = 1, status, score };
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/TestAttempt/{id}", Body("PendingMarking"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PutAsJsonAsync($"/api/TestAttempt/{id}", Body("Completed", 5))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("/api/TestAttempt", new { testId = PreloadedData.SampleTestId, studentId = student, status = "Completed", score = 5 })).StatusCode);
+        var other = await factory.LoginAsync("demo.student1");
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PutAsJsonAsync($"/api/TestAttempt/{id}", Body("Abandoned"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/TestAttempt/{id}", Body("Abandoned"))).StatusCode);
+        var instructor = await factory.LoginAsync("demo.instructor1");
+        Assert.Equal(HttpStatusCode.OK, (await instructor.PutAsJsonAsync($"/api/TestAttempt/{id}", Body("Completed", 5))).StatusCode);
 
         var admin = await factory.LoginAsync("demo.admin");
         var events = (await GetJson(admin, $"/api/ActivityLog/entity/TestAttempt/{id}")).EnumerateArray().Select(l => l.Str("eventType")).OrderBy(e => e);
         Assert.Equal(new[] { "TestAbandoned", "TestGraded", "TestStarted", "TestSubmitted" }, events);
 
         Assert.Single((await GetJson(client, $"/api/TestAttempt/GetByStudentId/{student}")).EnumerateArray());
-        Assert.DoesNotContain((await GetJson(client, "/api/TestAttempt/ByIsCompleted/true")).EnumerateArray(), a => a.Str("id") == id);
+        Assert.Contains((await GetJson(client, "/api/TestAttempt/ByIsCompleted/true")).EnumerateArray(), a => a.Str("id") == id);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/TestAttempt/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/TestAttempt/{id}")).StatusCode);
     }

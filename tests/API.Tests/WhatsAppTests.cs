@@ -94,6 +94,9 @@ public class WhatsAppTests(ApiFactory factory)
         Assert.Equal("Nurse", (await db.UserProfiles.SingleAsync(p => p.UserId == user.Id)).Occupation);
 
         Assert.Contains("Thandi Mokoena! 👋", await MessageAsync(client, phone, "hi"));
+        // No password was set over WhatsApp: a password login is refused, not an error.
+        var login = await client.PostAsJsonAsync("/api/auth/login", new { username = "thandi.mokoena", password = user.PasswordHash });
+        Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
     }
 
     [Fact]
@@ -116,7 +119,7 @@ public class WhatsAppTests(ApiFactory factory)
     public async Task KnownStudent_GetsTheWelcomeAndEachShortcutFromTheDatabase_WithLoginLinks()
     {
         var client = factory.WhatsAppHost().CreateClient();
-        var api = await factory.LoginAsync("demo.student1");
+        var api = await factory.LoginAsync("demo.instructor1");
         await api.PostAsJsonAsync("/api/TestAttempt", new { testId = PreloadedData.SampleTestId, studentId = PreloadedData.DemoUserId(3), attemptNumber = 1, status = "Completed", score = 18, scorePercent = 78, isPassed = true });
         var llmCalls = Fake.Requests.Count(r => r.Request.RequestUri!.Host == "openai.test");
 
@@ -124,6 +127,7 @@ public class WhatsAppTests(ApiFactory factory)
         Assert.Contains("Introduction to Programming", await MessageAsync(client, Student1Phone, "my courses"));
         Assert.Contains("Sample Midterm Exam", await MessageAsync(client, Student1Phone, "tests"));
         Assert.Contains("Score: 78.0% | ✅ Passed", await MessageAsync(client, Student1Phone, "results"));
+        Assert.Contains("Your Test Results", await MessageAsync(client, Student1Phone, "Which test did I fail?"));
         Assert.Contains("Module 5: Object-Oriented Programming", await MessageAsync(client, Student1Phone, "modules"));
         var materials = await MessageAsync(client, Student1Phone, "materials");
         Assert.Contains("Loops Explained [Video]", materials);
@@ -175,9 +179,11 @@ public class WhatsAppTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task Send_PostsThroughTwilio_AndReturnsItsSid_EmptyFieldsAre400()
+    public async Task Send_PostsThroughTwilio_AndReturnsItsSid_EmptyFieldsAre400_AnonymousIs401()
     {
         var client = factory.WhatsAppHost().CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/whatsapp/send", new { to = "whatsapp:+15550000003", body = "Hi" })).StatusCode);
+        client.DefaultRequestHeaders.Authorization = (await factory.LoginAsync("demo.admin")).DefaultRequestHeaders.Authorization;
 
         var response = await client.PostAsJsonAsync("/api/whatsapp/send", new { to = "whatsapp:+15550000003", body = "Your test is ready" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);

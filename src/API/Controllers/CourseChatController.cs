@@ -1,3 +1,4 @@
+using API.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -22,6 +23,7 @@ namespace API.Controllers
 
         // GET: api/CourseChat
         [HttpGet]
+        [Authorize(Roles = "Admin")]
         public async Task<ActionResult<IEnumerable<CourseChat>>> GetCourseChats()
         {
             var courseChats = await _context.CourseChats
@@ -46,6 +48,11 @@ namespace API.Controllers
         [HttpGet("course/{courseId}/student/{studentId}")]
         public async Task<ActionResult<IEnumerable<CourseChat>>> GetCourseChatHistory(Guid courseId, Guid studentId)
         {
+            if (!User.IsUser(studentId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var courseChats = await _context.CourseChats
                 .Where(cc => cc.CourseId == courseId && cc.StudentId == studentId && cc.IsActive)
                 .OrderBy(cc => cc.CreatedAt)
@@ -76,6 +83,18 @@ namespace API.Controllers
             {
                 return BadRequest();
             }
+
+            // Only the student who wrote it (or an admin) edits a message; its owner, time and state stay.
+            var stored = await _context.CourseChats.AsNoTracking().FirstOrDefaultAsync(cc => cc.Id == id);
+            if (stored == null)
+            {
+                return NotFound();
+            }
+            if (!User.IsUser(stored.StudentId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+            (courseChat.StudentId, courseChat.CreatedAt, courseChat.IsActive) = (stored.StudentId, stored.CreatedAt, stored.IsActive);
 
             _context.Entry(courseChat).State = EntityState.Modified;
             
@@ -116,6 +135,11 @@ namespace API.Controllers
         [HttpDelete("course/{courseId}/student/{studentId}")]
         public async Task<IActionResult> ClearCourseChatHistory(Guid courseId, Guid studentId)
         {
+            if (!User.IsUser(studentId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var courseChats = await _context.CourseChats
                 .Where(cc => cc.CourseId == courseId && cc.StudentId == studentId && cc.IsActive)
                 .ToListAsync();

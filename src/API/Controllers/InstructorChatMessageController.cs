@@ -1,3 +1,4 @@
+using API.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -23,6 +24,7 @@ namespace API.Controllers
         }
 
         [HttpGet]
+        [Authorize(Roles = "Admin")]
         public async Task<ActionResult<IEnumerable<InstructorChatMessage>>> GetAll()
         {
             var messages = await _context.InstructorChatMessages
@@ -85,6 +87,12 @@ namespace API.Controllers
         [HttpPost]
         public async Task<ActionResult<InstructorChatMessage>> Post(InstructorChatMessage message)
         {
+            // The sender is the participant of the role they send as.
+            if (!User.IsUser(message.SenderRole == "Instructor" ? message.InstructorUserId : message.StudentId))
+            {
+                return Forbid();
+            }
+
             message.Id = Guid.NewGuid();
             message.CreatedAt = DateTime.UtcNow;
             message.IsActive = true;
@@ -164,6 +172,11 @@ namespace API.Controllers
             if (message == null)
             {
                 return NotFound();
+            }
+
+            if (!User.IsUser(message.InstructorUserId) && !User.IsUser(message.StudentId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
             }
 
             message.IsActive = false;

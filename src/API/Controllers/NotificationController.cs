@@ -1,3 +1,4 @@
+using API.Extensions;
 using DataLayer.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -42,6 +43,11 @@ namespace API.Controllers
         [HttpGet("user/{userId}")]
         public async Task<ActionResult<IEnumerable<Notification>>> GetByUser(Guid userId, [FromQuery] int take = 20)
         {
+            if (!User.IsUser(userId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var items = await _repo.GetByUserIdAsync(userId, take);
             return Ok(items);
         }
@@ -49,6 +55,11 @@ namespace API.Controllers
         [HttpGet("user/{userId}/unread")]
         public async Task<ActionResult<IEnumerable<Notification>>> GetUnreadByUser(Guid userId)
         {
+            if (!User.IsUser(userId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var items = await _repo.GetUnreadByUserIdAsync(userId);
             return Ok(items);
         }
@@ -56,6 +67,11 @@ namespace API.Controllers
         [HttpGet("user/{userId}/unreadcount")]
         public async Task<ActionResult<int>> GetUnreadCount(Guid userId)
         {
+            if (!User.IsUser(userId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var count = await _repo.GetUnreadCountAsync(userId);
             return Ok(count);
         }
@@ -94,6 +110,11 @@ namespace API.Controllers
         [HttpPut("user/{userId}/readall")]
         public async Task<ActionResult<int>> MarkAllAsRead(Guid userId)
         {
+            if (!User.IsUser(userId) && !User.IsInRole("Admin"))
+            {
+                return Forbid();
+            }
+
             var count = await _repo.MarkAllAsReadAsync(userId);
             return Ok(count);
         }

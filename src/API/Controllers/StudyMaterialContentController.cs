@@ -75,6 +75,7 @@ public class StudyMaterialContentController : ControllerBase
     }
 
     [HttpPost]
+    [Authorize(Roles = "Admin,Instructor")]
     public async Task<IActionResult> Create([FromBody] StudyMaterialContent content)
     {
         try
@@ -94,6 +95,7 @@ public class StudyMaterialContentController : ControllerBase
     }
 
     [HttpPut("{id}")]
+    [Authorize(Roles = "Admin,Instructor")]
     public async Task<IActionResult> Update(Guid id, [FromBody] StudyMaterialContent content)
     {
         try
@@ -118,6 +120,7 @@ public class StudyMaterialContentController : ControllerBase
     }
 
     [HttpDelete("{id}")]
+    [Authorize(Roles = "Admin,Instructor")]
     public async Task<IActionResult> Delete(Guid id)
     {
         try

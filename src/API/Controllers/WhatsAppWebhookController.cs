@@ -1,5 +1,6 @@
 using API.Services;
 using API.WhatsApp;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using System.Text;
@@ -7,7 +8,7 @@ using System.Text;
 namespace API.Controllers;
 
 /// <summary>
-/// Public Twilio webhook — no JWT.
+/// Public Twilio webhook — no JWT; only sending needs an admin or instructor login.
 /// </summary>
 [Route("api/whatsapp")]
 [ApiController]
@@ -103,6 +104,7 @@ public class WhatsAppWebhookController : ControllerBase
 
     // ── POST /api/whatsapp/send ──────────────────────────────────────────────
     [HttpPost("send")]
+    [Authorize(Roles = "Admin,Instructor")]
     public async Task<IActionResult> SendMessage([FromBody] SendWhatsAppRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.To))

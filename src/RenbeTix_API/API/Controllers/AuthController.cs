@@ -86,34 +86,9 @@ namespace API.Controllers
                 _logger.LogDebug("User found: UserId={UserId}, IsActive={IsActive}", 
                     user.Id, user.IsActive);
 
-                // Password validation against the demo credential list
-                bool passwordValid = false;
-
-                var demoUsers = new[]
-                {
-                    new { Username = "demo.admin",       Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000001"), Role = "Admin" },
-                    new { Username = "demo.instructor1", Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000002"), Role = "Instructor" },
-                    new { Username = "demo.student1",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000003"), Role = "Student" },
-                    new { Username = "demo.instructor2", Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000004"), Role = "Instructor" },
-                    new { Username = "demo.instructor3", Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000005"), Role = "Instructor" },
-                    new { Username = "demo.student2",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000006"), Role = "Student" },
-                    new { Username = "demo.student3",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000007"), Role = "Student" },
-                    new { Username = "demo.student4",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000008"), Role = "Student" },
-                    new { Username = "demo.student5",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000009"), Role = "Student" },
-                    new { Username = "demo.student6",    Password = "<demo-password>", UserId = Guid.Parse("b0000001-0001-0001-0001-000000000010"), Role = "Student" },
-                };
-                var demoUser = demoUsers.FirstOrDefault(c =>
-                    c.Username == request.Username && c.Password == request.Password);
-
-                if (demoUser != null)
-                {
-                    passwordValid = true;
-                    _logger.LogDebug("Demo credentials validated for user: {Username}", request.Username);
-                }
-                else
-                {
-                    passwordValid = false;
-                }
+                // Password validation against the stored BCrypt hash; a user registered over
+                // WhatsApp holds a random value instead, which no password matches.
+                bool passwordValid = user.PasswordHash.StartsWith("$2") && BCrypt.Net.BCrypt.Verify(request.Password, user.PasswordHash);
 
                 if (!passwordValid)
                 {
@@ -297,7 +272,7 @@ namespace API.Controllers
 
                 _logger.LogDebug("Student role found: RoleId={RoleId}", studentRole.Id);
 
-                string passwordHash = "$2a$12$" + request.Password;
+                string passwordHash = BCrypt.Net.BCrypt.HashPassword(request.Password, 12);
                 
                 // Create new user
                 var newUser = new global::Models.User

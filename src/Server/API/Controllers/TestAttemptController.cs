@@ -1,3 +1,4 @@
+using API.Extensions;
 using API.Services;
 using API.Utilities;
 using DataLayer.Interfaces;
@@ -90,6 +91,10 @@ public class TestAttemptController : ControllerBase
         try
         {
             LoggingHelper.LogInformationWithObject(_logger, "Creating new test attempt", "TestAttempt", attempt);
+            if (!MayWrite(attempt, null))
+            {
+                return Forbid();
+            }
             attempt.Id = Guid.NewGuid();
             attempt.CreatedAt = DateTime.UtcNow;
             attempt.UpdatedAt = DateTime.UtcNow;
@@ -135,6 +140,11 @@ public class TestAttemptController : ControllerBase
         try
         {
             LoggingHelper.LogInformationWithObject(_logger, "Updating test attempt", "TestAttempt", attempt);
+            var stored = await _repository.GetByIdAsync(id);
+            if (stored != null && !MayWrite(attempt, stored))
+            {
+                return Forbid();
+            }
             attempt.UpdatedAt = DateTime.UtcNow;
             
             var updated = await _repository.UpdateAsync(attempt);
@@ -197,6 +207,12 @@ public class TestAttemptController : ControllerBase
             return StatusCode(500, new { message = "An error occurred while deleting the test attempt" });
         }
     }
+
+    // Admins and instructors grade; a student writes only their own attempt, and not its grade.
+    private bool MayWrite(TestAttempt attempt, TestAttempt? stored) =>
+        User.IsInRole("Admin") || User.IsInRole("Instructor") ||
+        (User.IsUser(attempt.StudentId) && attempt.StudentId == (stored?.StudentId ?? attempt.StudentId) && attempt.Status != "Completed"
+         && attempt.Score == stored?.Score && attempt.ScorePercent == stored?.ScorePercent && attempt.IsPassed == (stored?.IsPassed ?? false));
 
     [HttpGet("ByIsCompleted/{isCompleted}")]
     public async Task<IActionResult> GetByIsCompleted(bool isCompleted)

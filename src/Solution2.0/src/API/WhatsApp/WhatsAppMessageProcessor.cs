@@ -107,11 +107,12 @@ namespace API.WhatsApp
                 if (ContainsAny(intent, "course"))
                     return await BuildCoursesAsync(user);
 
+                // Results first: "test results" or "which test did I fail?" asks for scores, not the test list
+                if (ContainsAny(intent, "result", "score", "grade", "mark", "fail"))
+                    return await BuildResultsAsync(user);
+
                 if (ContainsAny(intent, "test", "quiz", "exam", "assessment"))
                     return await BuildTestsAsync(user);
-
-                if (ContainsAny(intent, "result", "score", "grade", "mark"))
-                    return await BuildResultsAsync(user);
 
                 if (ContainsAny(intent, "module"))
                     return await BuildModulesAsync(user);
