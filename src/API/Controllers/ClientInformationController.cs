@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using API.Services;
 using DataLayer.Services;
 using Models;
 using DataLayer;
@@ -314,7 +315,7 @@ public class ClientInformationController : ControllerBase
         try
         {
             // Prevent deletion of default ClientInformation
-            if (id.ToString() == "00000000-0000-0000-0000-000000000001")
+            if (id == PreloadedData.DefaultClientId)
             {
                 return BadRequest("Cannot delete the default ClientInformation");
             }

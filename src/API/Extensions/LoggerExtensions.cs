@@ -19,13 +19,13 @@ public static class LoggerExtensions
     private static readonly Action<ILogger, string, string, string, Exception?> _requestStarted =
         LoggerMessage.Define<string, string, string>(
             LogLevel.Information,
-            new EventId(1000, nameof(EventIds.RequestStarted)),
+            new EventId(EventIds.RequestStarted, nameof(EventIds.RequestStarted)),
             "Request started: {Method} {Path} | User: {User}");
 
     private static readonly Action<ILogger, string, string, int, long, Exception?> _requestCompleted =
         LoggerMessage.Define<string, string, int, long>(
             LogLevel.Information,
-            new EventId(1001, nameof(EventIds.RequestCompleted)),
+            new EventId(EventIds.RequestCompleted, nameof(EventIds.RequestCompleted)),
             "Request completed: {Method} {Path} | Status: {StatusCode} | Duration: {DurationMs}ms");
 
     /// <summary>
@@ -51,13 +51,13 @@ public static class LoggerExtensions
     private static readonly Action<ILogger, string, string, Exception?> _databaseQuery =
         LoggerMessage.Define<string, string>(
             LogLevel.Debug,
-            new EventId(2000, nameof(EventIds.DatabaseQuery)),
+            new EventId(EventIds.DatabaseQuery, nameof(EventIds.DatabaseQuery)),
             "Database query: {Operation} | Entity: {EntityType}");
 
     private static readonly Action<ILogger, string, string, string, Exception?> _databaseError =
         LoggerMessage.Define<string, string, string>(
             LogLevel.Error,
-            new EventId(2001, nameof(EventIds.DatabaseError)),
+            new EventId(EventIds.DatabaseError, nameof(EventIds.DatabaseError)),
             "Database error: {Operation} | Entity: {EntityType} | Error: {ErrorMessage}");
 
     /// <summary>
@@ -83,19 +83,19 @@ public static class LoggerExtensions
     private static readonly Action<ILogger, string, string, Exception?> _authenticationSuccess =
         LoggerMessage.Define<string, string>(
             LogLevel.Information,
-            new EventId(3000, nameof(EventIds.AuthenticationSuccess)),
+            new EventId(EventIds.AuthenticationSuccess, nameof(EventIds.AuthenticationSuccess)),
             "Authentication successful | User: {Username} | Method: {AuthMethod}");
 
     private static readonly Action<ILogger, string, string, Exception?> _authenticationFailed =
         LoggerMessage.Define<string, string>(
             LogLevel.Warning,
-            new EventId(3001, nameof(EventIds.AuthenticationFailed)),
+            new EventId(EventIds.AuthenticationFailed, nameof(EventIds.AuthenticationFailed)),
             "Authentication failed | Username: {Username} | Reason: {Reason}");
 
     private static readonly Action<ILogger, string, string, string, Exception?> _authorizationFailed =
         LoggerMessage.Define<string, string, string>(
             LogLevel.Warning,
-            new EventId(3002, nameof(EventIds.AuthorizationFailed)),
+            new EventId(EventIds.AuthorizationFailed, nameof(EventIds.AuthorizationFailed)),
             "Authorization failed | User: {User} | Resource: {Resource} | RequiredRole: {RequiredRole}");
 
     /// <summary>
@@ -129,13 +129,13 @@ public static class LoggerExtensions
     private static readonly Action<ILogger, string, string, Exception?> _validationError =
         LoggerMessage.Define<string, string>(
             LogLevel.Warning,
-            new EventId(4000, nameof(EventIds.ValidationError)),
+            new EventId(EventIds.ValidationError, nameof(EventIds.ValidationError)),
             "Validation error | Field: {Field} | Error: {Error}");
 
     private static readonly Action<ILogger, string, string, Exception?> _businessRuleViolation =
         LoggerMessage.Define<string, string>(
             LogLevel.Warning,
-            new EventId(4001, nameof(EventIds.BusinessRuleViolation)),
+            new EventId(EventIds.BusinessRuleViolation, nameof(EventIds.BusinessRuleViolation)),
             "Business rule violation | Rule: {Rule} | Details: {Details}");
 
     /// <summary>
@@ -161,13 +161,13 @@ public static class LoggerExtensions
     private static readonly Action<ILogger, string, string, Exception?> _externalServiceCall =
         LoggerMessage.Define<string, string>(
             LogLevel.Information,
-            new EventId(5000, nameof(EventIds.ExternalServiceCall)),
+            new EventId(EventIds.ExternalServiceCall, nameof(EventIds.ExternalServiceCall)),
             "External service call | Service: {ServiceName} | Operation: {Operation}");
 
     private static readonly Action<ILogger, string, string, string, Exception?> _externalServiceError =
         LoggerMessage.Define<string, string, string>(
             LogLevel.Error,
-            new EventId(5001, nameof(EventIds.ExternalServiceError)),
+            new EventId(EventIds.ExternalServiceError, nameof(EventIds.ExternalServiceError)),
             "External service error | Service: {ServiceName} | Operation: {Operation} | Error: {ErrorMessage}");
 
     /// <summary>

@@ -33,7 +33,7 @@ namespace API.Services
                 var log = new ActivityLog
                 {
                     Id = Guid.NewGuid(),
-                    ClientInformationId = clientInformationId ?? Guid.Parse("00000000-0000-0000-0000-000000000001"),
+                    ClientInformationId = clientInformationId ?? PreloadedData.DefaultClientId,
                     UserId = userId,
                     EventType = eventType,
                     EntityType = entityType,
