@@ -275,7 +275,7 @@ namespace API.Controllers
                 string passwordHash = BCrypt.Net.BCrypt.HashPassword(request.Password, 12);
                 
                 // Create new user
-                var newUser = new global::Models.User
+                var newUser = new Models.User
                 {
                     Id = Guid.NewGuid(),
                     UserName = request.Username,

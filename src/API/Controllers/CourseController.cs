@@ -53,7 +53,7 @@ namespace API.Controllers
                     return NotFound(new { message = $"Course with ID {id} not found" });
                 }
                 
-                LoggingHelper.LogInformationWithObject(_logger, "Course retrieved successfully", "Course", course);
+                _logger.LogInformationWithObject("Course retrieved successfully", "Course", course);
                 return Ok(course);
             }
             catch (Exception ex)
@@ -68,7 +68,7 @@ namespace API.Controllers
         {
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Creating new course", "Course", course);
+                _logger.LogInformationWithObject("Creating new course", "Course", course);
                 var createdCourse = await _repository.AddAsync(course);
                 
                 if (createdCourse == null)
@@ -82,7 +82,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error creating course", "Course", course);
+                _logger.LogErrorWithObject(ex, "Error creating course", "Course", course);
                 return StatusCode(500, new { message = "An error occurred while creating the course" });
             }
         }
@@ -98,7 +98,7 @@ namespace API.Controllers
 
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Updating course", "Course", course);
+                _logger.LogInformationWithObject("Updating course", "Course", course);
                 var updatedCourse = await _repository.UpdateAsync(course);
                 
                 if (updatedCourse == null)
@@ -112,7 +112,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error updating course", "Course", course);
+                _logger.LogErrorWithObject(ex, "Error updating course", "Course", course);
                 return StatusCode(500, new { message = "An error occurred while updating the course" });
             }
         }

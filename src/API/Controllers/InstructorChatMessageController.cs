@@ -109,7 +109,7 @@ namespace API.Controllers
             _context.InstructorChatMessages.Add(message);
             await _context.SaveChangesAsync();
 
-            return CreatedAtAction("GetById", new { id = message.Id }, message);
+            return CreatedAtAction(nameof(GetById), new { id = message.Id }, message);
         }
 
         [HttpPut("{id}/markread")]

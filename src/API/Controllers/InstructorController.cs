@@ -26,7 +26,7 @@ namespace API.Controllers
             try
             {
                 _logger.LogInformation("Retrieving all instructors");
-                var instructors = await ((ICrudRepository<Instructor>)_repository).GetAllAsync();
+                var instructors = await _repository.GetAllAsync();
                 _logger.LogInformation("Successfully retrieved {Count} instructors", instructors.Count());
                 return Ok(instructors);
             }
@@ -43,14 +43,14 @@ namespace API.Controllers
             try
             {
                 _logger.LogInformation("Retrieving instructor by ID: {InstructorId}", id);
-                var instructor = await ((ICrudRepository<Instructor>)_repository).GetByIdAsync(id);
+                var instructor = await _repository.GetByIdAsync(id);
                 if (instructor == null)
                 {
                     _logger.LogWarning("Instructor not found with ID: {InstructorId}", id);
                     return NotFound(new { Error = $"Instructor with ID {id} not found" });
                 }
 
-                LoggingHelper.LogInformationWithObject(_logger, "Instructor retrieved successfully", "Instructor", instructor);
+                _logger.LogInformationWithObject("Instructor retrieved successfully", "Instructor", instructor);
                 return Ok(instructor);
             }
             catch (Exception ex)
@@ -65,12 +65,12 @@ namespace API.Controllers
         {
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Creating new instructor", "Instructor", instructor);
+                _logger.LogInformationWithObject("Creating new instructor", "Instructor", instructor);
                 instructor.Id = Guid.NewGuid();
                 instructor.CreatedAt = DateTime.UtcNow;
                 instructor.UpdatedAt = DateTime.UtcNow;
                 
-                var created = await ((ICrudRepository<Instructor>)_repository).AddAsync(instructor);
+                var created = await _repository.AddAsync(instructor);
                 if (created == null)
                 {
                     _logger.LogError("Failed to create instructor");
@@ -82,7 +82,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error creating instructor", "Instructor", instructor);
+                _logger.LogErrorWithObject(ex, "Error creating instructor", "Instructor", instructor);
                 return StatusCode(500, new { Error = "An error occurred while creating the instructor" });
             }
         }
@@ -98,10 +98,10 @@ namespace API.Controllers
 
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Updating instructor", "Instructor", instructor);
+                _logger.LogInformationWithObject("Updating instructor", "Instructor", instructor);
                 instructor.UpdatedAt = DateTime.UtcNow;
                 
-                var updated = await ((ICrudRepository<Instructor>)_repository).UpdateAsync(instructor);
+                var updated = await _repository.UpdateAsync(instructor);
                 if (updated == null)
                 {
                     _logger.LogWarning("Instructor not found for update with ID: {InstructorId}", id);
@@ -113,7 +113,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error updating instructor", "Instructor", instructor);
+                _logger.LogErrorWithObject(ex, "Error updating instructor", "Instructor", instructor);
                 return StatusCode(500, new { Error = "An error occurred while updating the instructor" });
             }
         }
@@ -125,7 +125,7 @@ namespace API.Controllers
             {
                 _logger.LogInformation("Attempting to delete instructor with ID: {InstructorId}", id);
                 
-                bool deleted = await ((ICrudRepository<Instructor>)_repository).DeleteAsync(id);
+                bool deleted = await _repository.DeleteAsync(id);
                 if (!deleted)
                 {
                     _logger.LogWarning("Instructor not found for deletion with ID: {InstructorId}", id);
@@ -148,9 +148,9 @@ namespace API.Controllers
             try
             {
                 _logger.LogInformation("Retrieving instructor by user ID: {UserId}", userId);
-                var instructor = await _repository.GetByUserIdAsync(userId);
-                _logger.LogInformation("Found {Count} instructors for user ID: {UserId}", instructor.Count(), userId);
-                return Ok(instructor);
+                var instructors = await _repository.GetByUserIdAsync(userId);
+                _logger.LogInformation("Found {Count} instructors for user ID: {UserId}", instructors.Count(), userId);
+                return Ok(instructors);
             }
             catch (Exception ex)
             {

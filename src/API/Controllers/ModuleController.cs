@@ -26,7 +26,7 @@ namespace API.Controllers
             try
             {
                 _logger.LogInformation("Retrieving all modules");
-                var modules = await ((ICrudRepository<Module>)_repository).GetAllAsync();
+                var modules = await _repository.GetAllAsync();
                 _logger.LogInformation("Successfully retrieved {Count} modules", modules.Count());
                 return Ok(modules);
             }
@@ -43,14 +43,14 @@ namespace API.Controllers
             try
             {
                 _logger.LogInformation("Retrieving module by ID: {ModuleId}", id);
-                var module = await ((ICrudRepository<Module>)_repository).GetByIdAsync(id);
+                var module = await _repository.GetByIdAsync(id);
                 if (module == null)
                 {
                     _logger.LogWarning("Module not found with ID: {ModuleId}", id);
                     return NotFound(new { Error = $"Module with ID {id} not found" });
                 }
 
-                LoggingHelper.LogInformationWithObject(_logger, "Module retrieved successfully", "Module", module);
+                _logger.LogInformationWithObject("Module retrieved successfully", "Module", module);
                 return Ok(module);
             }
             catch (Exception ex)
@@ -65,9 +65,9 @@ namespace API.Controllers
         {
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Creating new module", "Module", module);
+                _logger.LogInformationWithObject("Creating new module", "Module", module);
                 
-                var created = await ((ICrudRepository<Module>)_repository).AddAsync(module);
+                var created = await _repository.AddAsync(module);
                 if (created == null)
                 {
                     _logger.LogError("Failed to create module");
@@ -79,7 +79,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error creating module", "Module", module);
+                _logger.LogErrorWithObject(ex, "Error creating module", "Module", module);
                 return StatusCode(500, new { Error = "An error occurred while creating the module" });
             }
         }
@@ -95,9 +95,9 @@ namespace API.Controllers
 
             try
             {
-                LoggingHelper.LogInformationWithObject(_logger, "Updating module", "Module", module);
+                _logger.LogInformationWithObject("Updating module", "Module", module);
                 
-                var updated = await ((ICrudRepository<Module>)_repository).UpdateAsync(module);
+                var updated = await _repository.UpdateAsync(module);
                 if (updated == null)
                 {
                     _logger.LogWarning("Module not found for update with ID: {ModuleId}", id);
@@ -109,7 +109,7 @@ namespace API.Controllers
             }
             catch (Exception ex)
             {
-                LoggingHelper.LogErrorWithObject(_logger, ex, "Error updating module", "Module", module);
+                _logger.LogErrorWithObject(ex, "Error updating module", "Module", module);
                 return StatusCode(500, new { Error = "An error occurred while updating the module" });
             }
         }
@@ -121,7 +121,7 @@ namespace API.Controllers
             {
                 _logger.LogInformation("Attempting to delete module with ID: {ModuleId}", id);
                 
-                bool deleted = await ((ICrudRepository<Module>)_repository).DeleteAsync(id);
+                bool deleted = await _repository.DeleteAsync(id);
                 if (!deleted)
                 {
                     _logger.LogWarning("Module not found for deletion with ID: {ModuleId}", id);

@@ -24,14 +24,14 @@ namespace API.Controllers
         [HttpGet]
         public async Task<ActionResult<IEnumerable<Notification>>> GetAll()
         {
-            var items = await ((ICrudRepository<Notification>)_repo).GetAllAsync();
+            var items = await _repo.GetAllAsync();
             return Ok(items);
         }
 
         [HttpGet("{id}")]
         public async Task<ActionResult<Notification>> GetById(Guid id)
         {
-            var item = await ((ICrudRepository<Notification>)_repo).GetByIdAsync(id);
+            var item = await _repo.GetByIdAsync(id);
             if (item == null)
             {
                 return NotFound();
@@ -79,7 +79,7 @@ namespace API.Controllers
         [HttpPost]
         public async Task<ActionResult<Notification>> Create([FromBody] Notification item)
         {
-            var created = await ((ICrudRepository<Notification>)_repo).AddAsync(item);
+            var created = await _repo.AddAsync(item);
             if (created == null)
             {
                 return BadRequest("Failed to create notification.");
@@ -123,7 +123,7 @@ namespace API.Controllers
         public async Task<ActionResult<Notification>> Update(Guid id, [FromBody] Notification item)
         {
             item.Id = id;
-            var updated = await ((ICrudRepository<Notification>)_repo).UpdateAsync(item);
+            var updated = await _repo.UpdateAsync(item);
             if (updated == null)
             {
                 return NotFound();
@@ -135,7 +135,7 @@ namespace API.Controllers
         [HttpDelete("{id}")]
         public async Task<IActionResult> Delete(Guid id)
         {
-            var ok = await ((ICrudRepository<Notification>)_repo).DeleteAsync(id);
+            var ok = await _repo.DeleteAsync(id);
             if (!ok)
             {
                 return NotFound();

@@ -49,7 +49,7 @@ public class StudyMaterialController : ControllerBase
                 _logger.LogWarning("Study material not found with ID: {StudyMaterialId}", id);
                 return NotFound(new { message = $"Study material with ID {id} not found" });
             }
-            LoggingHelper.LogInformationWithObject(_logger, "Study material retrieved successfully", "StudyMaterial", material);
+            _logger.LogInformationWithObject("Study material retrieved successfully", "StudyMaterial", material);
             return Ok(material);
         }
         catch (Exception ex)
@@ -64,7 +64,7 @@ public class StudyMaterialController : ControllerBase
     {
         try
         {
-            LoggingHelper.LogInformationWithObject(_logger, "Creating new study material", "StudyMaterial", material);
+            _logger.LogInformationWithObject("Creating new study material", "StudyMaterial", material);
             var created = await _repository.AddAsync(material);
             if (created == null)
             {
@@ -76,7 +76,7 @@ public class StudyMaterialController : ControllerBase
         }
         catch (Exception ex)
         {
-            LoggingHelper.LogErrorWithObject(_logger, ex, "Error creating study material", "StudyMaterial", material);
+            _logger.LogErrorWithObject(ex, "Error creating study material", "StudyMaterial", material);
             return StatusCode(500, new { message = "An error occurred while creating the study material" });
         }
     }
@@ -91,7 +91,7 @@ public class StudyMaterialController : ControllerBase
         }
         try
         {
-            LoggingHelper.LogInformationWithObject(_logger, "Updating study material", "StudyMaterial", material);
+            _logger.LogInformationWithObject("Updating study material", "StudyMaterial", material);
             var updated = await _repository.UpdateAsync(material);
             if (updated == null)
             {
@@ -103,7 +103,7 @@ public class StudyMaterialController : ControllerBase
         }
         catch (Exception ex)
         {
-            LoggingHelper.LogErrorWithObject(_logger, ex, "Error updating study material", "StudyMaterial", material);
+            _logger.LogErrorWithObject(ex, "Error updating study material", "StudyMaterial", material);
             return StatusCode(500, new { message = "An error occurred while updating the study material" });
         }
     }

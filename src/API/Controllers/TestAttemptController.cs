@@ -53,7 +53,7 @@ public class TestAttemptController : ControllerBase
                 _logger.LogWarning("Test attempt not found with ID: {TestAttemptId}", id);
                 return NotFound(new { message = $"Test attempt with ID {id} not found" });
             }
-            LoggingHelper.LogInformationWithObject(_logger, "Test attempt retrieved successfully", "TestAttempt", attempt);
+            _logger.LogInformationWithObject("Test attempt retrieved successfully", "TestAttempt", attempt);
             return Ok(attempt);
         }
         catch (Exception ex)
@@ -90,7 +90,7 @@ public class TestAttemptController : ControllerBase
     {
         try
         {
-            LoggingHelper.LogInformationWithObject(_logger, "Creating new test attempt", "TestAttempt", attempt);
+            _logger.LogInformationWithObject("Creating new test attempt", "TestAttempt", attempt);
             if (!MayWrite(attempt, null))
             {
                 return Forbid();
@@ -123,7 +123,7 @@ public class TestAttemptController : ControllerBase
         }
         catch (Exception ex)
         {
-            LoggingHelper.LogErrorWithObject(_logger, ex, "Error creating test attempt", "TestAttempt", attempt);
+            _logger.LogErrorWithObject(ex, "Error creating test attempt", "TestAttempt", attempt);
             return StatusCode(500, new { message = "An error occurred while creating the test attempt" });
         }
     }
@@ -139,7 +139,7 @@ public class TestAttemptController : ControllerBase
         
         try
         {
-            LoggingHelper.LogInformationWithObject(_logger, "Updating test attempt", "TestAttempt", attempt);
+            _logger.LogInformationWithObject("Updating test attempt", "TestAttempt", attempt);
             var stored = await _repository.GetByIdAsync(id);
             if (stored != null && !MayWrite(attempt, stored))
             {
@@ -162,7 +162,7 @@ public class TestAttemptController : ControllerBase
                 "PendingMarking" => "TestSubmitted",
                 "Completed" => "TestGraded",
                 "Abandoned" => "TestAbandoned",
-                _ => (string?)null
+                _ => null
             };
             
             if (action != null)
@@ -181,7 +181,7 @@ public class TestAttemptController : ControllerBase
         }
         catch (Exception ex)
         {
-            LoggingHelper.LogErrorWithObject(_logger, ex, "Error updating test attempt", "TestAttempt", attempt);
+            _logger.LogErrorWithObject(ex, "Error updating test attempt", "TestAttempt", attempt);
             return StatusCode(500, new { message = "An error occurred while updating the test attempt" });
         }
     }
