@@ -156,12 +156,12 @@ namespace API.Controllers
                     if (!manuallyGraded)
                         await MarkFromAnswerTable(existing);
 
-                    var updatedSaved = await _repository.UpdateAsync(existing);
+                    var updated = await _repository.UpdateAsync(existing);
                     _logger.LogInformation("AssessmentAnswer updated — attempt {AttemptId} / question {QuestionId}, IsCorrect={IsCorrect}, Marks={Marks}",
                         existing.TestAttemptId, existing.QuestionId,
-                        updatedSaved?.IsCorrect, updatedSaved?.MarksObtained);
+                        updated?.IsCorrect, updated?.MarksObtained);
 
-                    return Ok(updatedSaved);
+                    return Ok(updated);
                 }
                 else
                 {

@@ -14,14 +14,12 @@ namespace API.Controllers;
 public class ClientInformationController : ControllerBase
 {
     #region Properties
-    // --- Properties ---
-    private readonly DataLayer.OnlineEducationContext _context;
+    private readonly OnlineEducationContext _context;
     private readonly ClientInformationRepository _repository;
     private readonly ILogger<ClientInformationController> _logger;
     #endregion
 
     #region Constructor
-    // --- Constructor ---
 
     public ClientInformationController(
         OnlineEducationContext context,
@@ -34,14 +32,13 @@ public class ClientInformationController : ControllerBase
     }
     #endregion
     #region Special Endpoints
-    // --- Special Endpoints ---
     [HttpGet]
     public async Task<ActionResult<IEnumerable<Models.ClientInformation>>> GetClientInformations()
     {
         try
         {
-            var ClientInformations = await _repository.GetAllAsync();
-            return Ok(ClientInformations);
+            var clientInformations = await _repository.GetAllAsync();
+            return Ok(clientInformations);
         }
         catch (Exception ex)
         {
@@ -55,8 +52,8 @@ public class ClientInformationController : ControllerBase
     {
         try
         {
-            var ClientInformations = await _repository.GetActiveClientInformationsAsync();
-            return Ok(ClientInformations);
+            var clientInformations = await _repository.GetActiveClientInformationsAsync();
+            return Ok(clientInformations);
         }
         catch (Exception ex)
         {
@@ -68,19 +65,18 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Select Endpoints
-    // --- Select Endpoints ---
     [HttpGet("{id}")]
     public async Task<ActionResult<Models.ClientInformation>> GetClientInformation(Guid id)
     {
         try
         {
-            var ClientInformation = await _repository.GetByIdAsync(id);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByIdAsync(id);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with ID {id} not found");
             }
 
-            return Ok(ClientInformation);
+            return Ok(clientInformation);
         }
         catch (Exception ex)
         {
@@ -94,13 +90,13 @@ public class ClientInformationController : ControllerBase
     {
         try
         {
-            var ClientInformation = await _repository.GetByCodeAsync(code);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByCodeAsync(code);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with code '{code}' not found");
             }
 
-            return Ok(ClientInformation);
+            return Ok(clientInformation);
         }
         catch (Exception ex)
         {
@@ -114,13 +110,13 @@ public class ClientInformationController : ControllerBase
     {
         try
         {
-            var ClientInformation = await _repository.GetByDomainAsync(domain);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByDomainAsync(domain);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with domain '{domain}' not found");
             }
 
-            return Ok(ClientInformation);
+            return Ok(clientInformation);
         }
         catch (Exception ex)
         {
@@ -131,14 +127,13 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Search Endpoints
-    // --- Search Endpoints ---
     [HttpGet("expiring")]
     public async Task<ActionResult<IEnumerable<Models.ClientInformation>>> GetExpiringSubscriptions([FromQuery] int days = 30)
     {
         try
         {
-            var ClientInformations = await _repository.GetExpiringSubscriptionsAsync(days);
-            return Ok(ClientInformations);
+            var clientInformations = await _repository.GetExpiringSubscriptionsAsync(days);
+            return Ok(clientInformations);
         }
         catch (Exception ex)
         {
@@ -152,8 +147,8 @@ public class ClientInformationController : ControllerBase
     {
         try
         {
-            var ClientInformations = await _repository.GetExpiredClientInformationsAsync();
-            return Ok(ClientInformations);
+            var clientInformations = await _repository.GetExpiredClientInformationsAsync();
+            return Ok(clientInformations);
         }
         catch (Exception ex)
         {
@@ -167,8 +162,8 @@ public class ClientInformationController : ControllerBase
     {
         try
         {
-            var ClientInformations = await _repository.GetBySubscriptionTierAsync(tier);
-            return Ok(ClientInformations);
+            var clientInformations = await _repository.GetBySubscriptionTierAsync(tier);
+            return Ok(clientInformations);
         }
         catch (Exception ex)
         {
@@ -179,7 +174,6 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Create Endpoints
-    // --- Create Endpoints ---
     [HttpPost]
     public async Task<ActionResult<Models.ClientInformation>> CreateClientInformation(Models.ClientInformation ClientInformation)
     {
@@ -237,7 +231,6 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Update Endpoints
-    // --- Update Endpoints ---
     [HttpPut("{id}")]
     public async Task<IActionResult> UpdateClientInformation(Guid id, Models.ClientInformation ClientInformation)
     {
@@ -308,7 +301,6 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Delete Endpoints
-    // --- Delete Endpoints ---
     [HttpDelete("{id}")]
     public async Task<IActionResult> DeleteClientInformation(Guid id)
     {
@@ -320,8 +312,8 @@ public class ClientInformationController : ControllerBase
                 return BadRequest("Cannot delete the default ClientInformation");
             }
 
-            var ClientInformation = await _repository.GetByIdAsync(id);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByIdAsync(id);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with ID {id} not found");
             }
@@ -338,7 +330,7 @@ public class ClientInformationController : ControllerBase
             await _repository.DeleteAsync(id);
             await _context.SaveChangesAsync();
 
-            _logger.LogInformation("Deleted ClientInformation: {Name} (ID: {Id})", ClientInformation.Name, ClientInformation.Id);
+            _logger.LogInformation("Deleted ClientInformation: {Name} (ID: {Id})", clientInformation.Name, clientInformation.Id);
 
             return NoContent();
         }
@@ -351,26 +343,25 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Patch Endpoints
-    // --- Patch Endpoints ---
     [HttpPatch("{id}/status")]
     public async Task<IActionResult> UpdateClientInformationStatus(Guid id, [FromQuery] bool isActive)
     {
         try
         {
-            var ClientInformation = await _repository.GetByIdAsync(id);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByIdAsync(id);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with ID {id} not found");
             }
 
-            ClientInformation.IsActive = isActive;
-            ClientInformation.UpdatedAt = DateTime.UtcNow;
+            clientInformation.IsActive = isActive;
+            clientInformation.UpdatedAt = DateTime.UtcNow;
             
-            await _repository.UpdateAsync(ClientInformation);
+            await _repository.UpdateAsync(clientInformation);
             await _context.SaveChangesAsync();
 
             _logger.LogInformation("Updated ClientInformation status: {Name} (ID: {Id}) to {Status}", 
-                ClientInformation.Name, ClientInformation.Id, isActive ? "Active" : "Inactive");
+                clientInformation.Name, clientInformation.Id, isActive ? "Active" : "Inactive");
 
             return NoContent();
         }
@@ -383,14 +374,13 @@ public class ClientInformationController : ControllerBase
     #endregion
 
     #region Other Endpoints
-    // --- Other Endpoints ---
     [HttpGet("{id}/statistics")]
     public async Task<ActionResult<object>> GetClientInformationStatistics(Guid id)
     {
         try
         {
-            var ClientInformation = await _repository.GetByIdAsync(id);
-            if (ClientInformation == null)
+            var clientInformation = await _repository.GetByIdAsync(id);
+            if (clientInformation == null)
             {
                 return NotFound($"ClientInformation with ID {id} not found");
             }
@@ -404,18 +394,18 @@ public class ClientInformationController : ControllerBase
             var statistics = new
             {
                 ClientInformationId = id,
-                ClientInformationName = ClientInformation.Name,
+                ClientInformationName = clientInformation.Name,
                 TotalUsers = userCount,
                 ActiveUsers = activeUserCount,
                 TotalCourses = courseCount,
                 ActiveCourses = activeCourseCount,
                 TotalRoles = roleCount,
-                SubscriptionTier = ClientInformation.SubscriptionTier,
-                MaxUsers = ClientInformation.MaxUsers,
-                MaxStorageGB = ClientInformation.MaxStorageGB,
-                SubscriptionEndDate = ClientInformation.SubscriptionEndDate,
-                DaysRemaining = ClientInformation.SubscriptionEndDate.HasValue 
-                    ? (int?)(ClientInformation.SubscriptionEndDate.Value - DateTime.UtcNow).TotalDays 
+                SubscriptionTier = clientInformation.SubscriptionTier,
+                MaxUsers = clientInformation.MaxUsers,
+                MaxStorageGB = clientInformation.MaxStorageGB,
+                SubscriptionEndDate = clientInformation.SubscriptionEndDate,
+                DaysRemaining = clientInformation.SubscriptionEndDate.HasValue 
+                    ? (int?)(clientInformation.SubscriptionEndDate.Value - DateTime.UtcNow).TotalDays 
                     : null
             };
 
