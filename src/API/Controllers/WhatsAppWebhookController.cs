@@ -57,7 +57,7 @@ public class WhatsAppWebhookController : ControllerBase
     [HttpPost("webhook")]
     public async Task<IActionResult> Webhook([FromForm] TwilioInboundMessage message)
     {
-        // ── 1. Log every field Twilio sent ───────────────────────────────────
+        // ── Log every field Twilio sent ──────────────────────────────────────
         var allFields = Request.HasFormContentType
             ? Request.Form.Keys.Select(k => $"{k}={Request.Form[k]}").ToList()
             : ["(no form body)"];
@@ -67,7 +67,7 @@ public class WhatsAppWebhookController : ControllerBase
             message.From, message.To, message.MessageSid, message.Body,
             string.Join(", ", allFields));
 
-        // ── 2. Validate required fields before touching business logic ────────
+        // ── Validate required fields before touching business logic ───────────
         string reply;
         try
         {

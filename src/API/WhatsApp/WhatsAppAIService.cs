@@ -81,7 +81,7 @@ namespace API.WhatsApp
 
         private async Task<string> BuildStudentContextAsync(Models.User user)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine($"Student: {await GetFullNameAsync(user)}");
 
             var enrollments = (await _enrollmentRepository.GetByStudentIdAsync(user.Id))
@@ -99,13 +99,13 @@ namespace API.WhatsApp
                 .Where(a => a.Score.HasValue).ToList();
 
             sb.AppendLine("Enrolled Courses:");
-            int ci = 1;
+            int courseIndex = 1;
             foreach (var en in enrollments)
             {
                 var course = await _courseRepository.GetByIdAsync(en.CourseId);
                 if (course is null) continue;
 
-                sb.AppendLine($"{ci++}. {course.Title} — Progress: {en.ProgressPercent:F0}%{(en.IsCompleted ? " (Completed)" : "")}");
+                sb.AppendLine($"{courseIndex++}. {course.Title} — Progress: {en.ProgressPercent:F0}%{(en.IsCompleted ? " (Completed)" : "")}");
 
                 var modules = (await _moduleRepository.GetByCourseIdAsync(course.Id))
                     .Where(m => m.IsActive).OrderBy(m => m.SequenceOrder).Take(5).ToList();
@@ -114,7 +114,7 @@ namespace API.WhatsApp
                     sb.AppendLine($"   Modules: {string.Join(", ", modules.Select(m => m.Title))}");
 
                 var materialsList = new List<string>();
-                var tests = new List<string>();
+                var testResults = new List<string>();
 
                 foreach (var mod in modules)
                 {
@@ -122,25 +122,25 @@ namespace API.WhatsApp
                         .Where(m => m.IsActive).Take(3);
                     materialsList.AddRange(mats.Select(m => $"{m.Title} [{m.MaterialType}]"));
 
-                    var tstsList = (await _testRepository.GetByModuleIdAsync(mod.Id))
+                    var tests = (await _testRepository.GetByModuleIdAsync(mod.Id))
                         .Where(t => t.IsActive).ToList();
 
-                    foreach (var test in tstsList)
+                    foreach (var test in tests)
                     {
                         var attempt = attempts
                             .Where(a => a.TestId == test.Id)
                             .OrderByDescending(a => a.AttemptDate)
                             .FirstOrDefault();
                         if (attempt != null)
-                            tests.Add($"{test.Title}: {attempt.ScorePercent:F0}% ({(attempt.IsPassed ? "Passed" : "Failed")})");
+                            testResults.Add($"{test.Title}: {attempt.ScorePercent:F0}% ({(attempt.IsPassed ? "Passed" : "Failed")})");
                     }
                 }
 
                 if (materialsList.Any())
                     sb.AppendLine($"   Study Materials: {string.Join(", ", materialsList.Take(6))}");
 
-                if (tests.Any())
-                    sb.AppendLine($"   Test Results: {string.Join(", ", tests.Take(5))}");
+                if (testResults.Any())
+                    sb.AppendLine($"   Test Results: {string.Join(", ", testResults.Take(5))}");
             }
 
             return sb.ToString();
@@ -148,14 +148,14 @@ namespace API.WhatsApp
 
         private async Task<string> BuildInstructorContextAsync(Models.User user)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine($"Instructor: {await GetFullNameAsync(user)}");
 
             var instructors = (await _instructorRepository.GetByUserIdAsync(user.Id)).ToList();
             if (instructors.Count == 0) { sb.AppendLine("No instructor profile found."); return sb.ToString(); }
 
             sb.AppendLine("Your Courses:");
-            int ci = 1;
+            int courseIndex = 1;
             foreach (var inst in instructors)
             {
                 var courses = (await _courseRepository.GetByInstructorIdAsync(inst.Id))
@@ -166,7 +166,7 @@ namespace API.WhatsApp
                     var enrollments = (await _enrollmentRepository.GetByCourseIdAsync(course.Id))
                         .Where(e => e.IsActive).ToList();
 
-                    sb.AppendLine($"{ci++}. {course.Title} ({enrollments.Count} students)");
+                    sb.AppendLine($"{courseIndex++}. {course.Title} ({enrollments.Count} students)");
 
                     var modules = (await _moduleRepository.GetByCourseIdAsync(course.Id))
                         .Where(m => m.IsActive).Take(5).ToList();
@@ -190,11 +190,11 @@ namespace API.WhatsApp
                             var student = await _userRepository.GetByIdAsync(en.StudentId);
                             if (student is null) continue;
 
-                            var attempts = (await _testAttemptRepository.GetByStudentIdAsync(en.StudentId))
+                            var lastAttempt = (await _testAttemptRepository.GetByStudentIdAsync(en.StudentId))
                                 .Where(a => a.Score.HasValue).OrderByDescending(a => a.AttemptDate).FirstOrDefault();
 
-                            var testInfo = attempts is null ? "No test attempts"
-                                : $"Last test: {attempts.ScorePercent:F0}% ({(attempts.IsPassed ? "Passed" : "Failed")})";
+                            var testInfo = lastAttempt is null ? "No test attempts"
+                                : $"Last test: {lastAttempt.ScorePercent:F0}% ({(lastAttempt.IsPassed ? "Passed" : "Failed")})";
 
                             sb.AppendLine($"   - {await GetFullNameAsync(student)}: Progress {en.ProgressPercent:F0}%, {testInfo}");
                         }
@@ -251,7 +251,7 @@ namespace API.WhatsApp
             {
                 foreach (var msg in outputArr.EnumerateArray())
                 {
-                    if (msg.TryGetProperty("type", out var mt) && mt.GetString() == "message" &&
+                    if (msg.TryGetProperty("type", out var type) && type.GetString() == "message" &&
                         msg.TryGetProperty("content", out var content))
                     {
                         foreach (var block in content.EnumerateArray())

@@ -27,7 +27,7 @@ namespace API.WhatsApp
         private readonly IWhatsAppAIService _aiService;
         private readonly IWhatsAppRegistrationService _registrationService;
         private readonly IPreAuthLinkGenerator _linkGenerator;
-        private readonly Microsoft.Extensions.Logging.ILogger<WhatsAppMessageProcessor> _logger;
+        private readonly ILogger<WhatsAppMessageProcessor> _logger;
 
         public WhatsAppMessageProcessor(
             IUserRepository userRepository,
@@ -42,7 +42,7 @@ namespace API.WhatsApp
             IWhatsAppAIService aiService,
             IWhatsAppRegistrationService registrationService,
             IPreAuthLinkGenerator linkGenerator,
-            Microsoft.Extensions.Logging.ILogger<WhatsAppMessageProcessor> logger)
+            ILogger<WhatsAppMessageProcessor> logger)
         {
             _userRepository = userRepository;
             _userProfileRepository = userProfileRepository;
@@ -76,7 +76,7 @@ namespace API.WhatsApp
                 return "Sorry, we could not look up your account. Please try again later.";
             }
 
-            // No active account at this number → start / continue the LLM registration flow
+            // No active account at this number → start / continue the registration flow
             if (user == null)
             {
                 _logger.LogInformation("Unknown phone {Phone} — routing to registration flow", phone);
@@ -200,10 +200,7 @@ namespace API.WhatsApp
 
         private static string GetTimeBasedGreeting()
         {
-            var now = DateTime.UtcNow;
-            var hour = now.Hour;
-
-            return hour switch
+            return DateTime.UtcNow.Hour switch
             {
                 < 12 => "Good morning",
                 < 17 => "Good afternoon",
@@ -371,7 +368,7 @@ namespace API.WhatsApp
                 var score = attempt.ScorePercent.HasValue
                     ? $"{attempt.ScorePercent:F1}%"
                     : "—";
-                var passed = attempt.IsPassed ? "✅ Passed" : "❌ Failed";
+                var outcome = attempt.IsPassed ? "✅ Passed" : "❌ Failed";
 
                 if (test != null)
                 {
@@ -383,7 +380,7 @@ namespace API.WhatsApp
                     sb.AppendLine($"*{testTitle}*");
                 }
 
-                sb.AppendLine($"   Score: {score} | {passed}");
+                sb.AppendLine($"   Score: {score} | {outcome}");
                 sb.AppendLine($"   Date: {attempt.AttemptDate:dd MMM yyyy}");
                 var reviewLink = await _linkGenerator.GenerateLinkAsync(user.Id, user.ClientInformationId, attempt.LinkUrl, $"Result: {testTitle}");
                 if (reviewLink != null)
@@ -430,11 +427,11 @@ namespace API.WhatsApp
                     var courseLink = await _linkGenerator.GenerateLinkAsync(user.Id, user.ClientInformationId, course.LinkUrl, $"Course: {course.Title}");
                     var moduleLink = await _linkGenerator.GenerateLinkAsync(user.Id, user.ClientInformationId, module.LinkUrl, $"Module: {module.Title}");
                     var headerCore = $"📚 *{course.Title}* › {module.Title}";
-                    var parent = new List<string>();
-                    if (courseLink != null) parent.Add($"📚 {courseLink}");
-                    if (moduleLink != null) parent.Add($"📖 {moduleLink}");
+                    var links = new List<string>();
+                    if (courseLink != null) links.Add($"📚 {courseLink}");
+                    if (moduleLink != null) links.Add($"📖 {moduleLink}");
                     sb.AppendLine(headerCore);
-                    if (parent.Count > 0) sb.AppendLine($"  {string.Join(" | ", parent)}");
+                    if (links.Count > 0) sb.AppendLine($"  {string.Join(" | ", links)}");
 
                     var index = 1;
                     foreach (var material in materials)

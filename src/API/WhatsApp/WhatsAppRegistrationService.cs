@@ -3,7 +3,7 @@ using DataLayer.Interfaces;
 using DataLayer.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
-using global::Models;
+using Models;
 
 namespace API.WhatsApp;
 
