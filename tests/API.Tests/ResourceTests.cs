@@ -61,6 +61,8 @@ public class ResourceTests(ApiFactory factory)
         var course = Guid.NewGuid();
         await Create(client, "/api/AnalyticsCache", new { entityType = "Course", entityId = course, expiresAt = DateTime.UtcNow.AddMinutes(-1) });
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/AnalyticsCache/course/{course}")).StatusCode);
+        var located = await client.PostAsJsonAsync("/api/AnalyticsCache", new { entityType = "Course", entityId = Guid.NewGuid() });
+        Assert.Equal((await located.Json()).Str("id"), (await GetJson(client, located.Headers.Location!.ToString())).Str("id"));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/AnalyticsCache/Student/{student}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/AnalyticsCache/student/{student}")).StatusCode);

@@ -76,7 +76,12 @@ namespace API.Controllers
             _context.AnalyticsCache.Add(analyticsCache);
             await _context.SaveChangesAsync();
 
-            return CreatedAtAction(nameof(GetStudentAnalytics), new { studentId = analyticsCache.EntityId }, analyticsCache);
+            return analyticsCache.EntityType switch
+            {
+                "Student" => CreatedAtAction(nameof(GetStudentAnalytics), new { studentId = analyticsCache.EntityId }, analyticsCache),
+                "Course" => CreatedAtAction(nameof(GetCourseAnalytics), new { courseId = analyticsCache.EntityId }, analyticsCache),
+                _ => Created((string?)null, analyticsCache)
+            };
         }
 
         [HttpDelete("{entityType}/{entityId}")]
