@@ -41,6 +41,16 @@ public class AuthTests(ApiFactory factory)
         var locked = await client.PostAsJsonAsync("/api/auth/login", Credentials("demo.student4"));
         Assert.Equal(HttpStatusCode.Unauthorized, locked.StatusCode);
         Assert.Contains("locked", (await locked.Json()).Str("message"));
+        var wrongWhileLocked = await client.PostAsJsonAsync("/api/auth/login", Credentials("demo.student4", "not-the-password"));
+        Assert.Contains("locked", (await wrongWhileLocked.Json()).Str("message"));
+        Assert.Equal(user.LockoutEnd, (await db.Users.AsNoTracking().SingleAsync(u => u.Id == user.Id)).LockoutEnd);
+
+        // Once the lockout has run out, failures are counted from one again.
+        await db.Users.Where(u => u.Id == user.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.LockoutEnd, DateTime.UtcNow.AddMinutes(-1)));
+        await client.PostAsJsonAsync("/api/auth/login", Credentials("demo.student4", "not-the-password"));
+        var after = await db.Users.AsNoTracking().SingleAsync(u => u.Id == user.Id);
+        Assert.Equal((1, null), (after.FailedLoginAttempts, after.LockoutEnd));
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/auth/login", Credentials("demo.student4"))).StatusCode);
     }
 
     [Fact]

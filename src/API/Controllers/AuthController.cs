@@ -86,6 +86,15 @@ namespace API.Controllers
                 _logger.LogDebug("User found: UserId={UserId}, IsActive={IsActive}", 
                     user.Id, user.IsActive);
 
+                // Check if account is locked
+                if (user.LockoutEnd.HasValue && user.LockoutEnd.Value > DateTime.UtcNow)
+                {
+                    _logger.LogWarning(
+                        "Login attempt for locked account. Username: {Username}, LockoutEnd: {LockoutEnd}, IP: {RemoteIP}", 
+                        request.Username, user.LockoutEnd, remoteIp);
+                    return Unauthorized(new { message = "Account is locked. Please try again later." });
+                }
+
                 // Password validation against the stored BCrypt hash; a user registered over
                 // WhatsApp holds a random value instead, which no password matches.
                 bool passwordValid = user.PasswordHash.StartsWith("$2") && BCrypt.Net.BCrypt.Verify(request.Password, user.PasswordHash);
@@ -94,7 +103,12 @@ namespace API.Controllers
                 {
                     _logger.LogAuthenticationFailed(request.Username, "Invalid password");
 
-                    // Update failed login attempts
+                    // Update failed login attempts, counted anew once a lockout has run out
+                    if (user.LockoutEnd.HasValue)
+                    {
+                        user.FailedLoginAttempts = 0;
+                        user.LockoutEnd = null;
+                    }
                     user.FailedLoginAttempts++;
                     if (user.FailedLoginAttempts >= 5)
                     {
@@ -115,15 +129,6 @@ namespace API.Controllers
                     return Unauthorized(new { message = "Invalid credentials" });
                 }
 
-                // Check if account is locked
-                if (user.LockoutEnd.HasValue && user.LockoutEnd.Value > DateTime.UtcNow)
-                {
-                    _logger.LogWarning(
-                        "Login attempt for locked account. Username: {Username}, LockoutEnd: {LockoutEnd}, IP: {RemoteIP}", 
-                        request.Username, user.LockoutEnd, remoteIp);
-                    return Unauthorized(new { message = "Account is locked. Please try again later." });
-                }
-                
                 // Retrieve role
                 var role = await _roleRepository.GetByIdAsync(user.RoleId);
                 if (role == null)
