@@ -75,13 +75,17 @@ public class StartAndMiddlewareTests(ApiFactory factory)
     }
 
     [Fact]
-    public async Task RequestLog_MasksPasswords()
+    public async Task RequestAndResponseLogs_MaskPasswordsAndTokens()
     {
         await factory.CreateClient().PostAsJsonAsync("/api/auth/login", new { username = "demo.student5", password = "Secret-123" });
 
         var requestLog = factory.Logs.Where(l => l.Contains("HTTP Request: POST") && l.Contains("/api/auth/login")).ToList();
         Assert.Contains(requestLog, l => l.Contains("\"password\":\"***\"", StringComparison.OrdinalIgnoreCase));
         Assert.DoesNotContain(factory.Logs, l => l.Contains("Secret-123"));
+
+        var token = (await factory.LoginAsync("demo.student5")).DefaultRequestHeaders.Authorization!.Parameter!;
+        Assert.Contains(factory.Logs, l => l.Contains("HTTP Response: 200") && l.Contains("\"token\":\"***\"", StringComparison.OrdinalIgnoreCase));
+        Assert.DoesNotContain(factory.Logs, l => l.Contains(token));
     }
 
     [Fact]

@@ -118,7 +118,7 @@ public class RequestResponseLoggingMiddleware
 
         // Read response body if present
         string responseBody = string.Empty;
-        if (response.ContentLength > 0 && ShouldLogBody(response.ContentType) && elapsedMs < 5000)
+        if (response.Body.Length > 0 && ShouldLogBody(response.ContentType) && elapsedMs < 5000)
         {
             response.Body.Seek(0, SeekOrigin.Begin);
             using var reader = new StreamReader(response.Body, Encoding.UTF8, leaveOpen: true);
