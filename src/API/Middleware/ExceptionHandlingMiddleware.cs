@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 
 namespace API.Middleware;
@@ -69,6 +70,12 @@ public class ExceptionHandlingMiddleware
             
             innerException = innerException.InnerException;
             level++;
+        }
+
+        // A response already under way can no longer carry the error body: let the server abort it
+        if (context.Response.HasStarted)
+        {
+            ExceptionDispatchInfo.Throw(exception);
         }
 
         // Determine HTTP status code and error response
