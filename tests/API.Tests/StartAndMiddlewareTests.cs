@@ -49,13 +49,15 @@ public class StartAndMiddlewareTests(ApiFactory factory)
     [Fact]
     public async Task HandlerException_ReachesTheClientAsTheJsonErrorBody()
     {
-        // Twilio:EnableWhatsApp is false in the shipped settings: the webhook throws by design.
-        var response = await factory.CreateClient().PostAsync("/api/whatsapp/webhook",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["From"] = "whatsapp:+15550000003", ["Body"] = "hi" }));
+        // A second row under the same id breaks the primary key when it is saved.
+        var client = await factory.LoginAsync("demo.admin");
+        var id = Guid.NewGuid();
+        await client.PostAsJsonAsync("/api/AnalyticsCache", new { id, entityType = "Student", entityId = Guid.NewGuid() });
+        var response = await client.PostAsJsonAsync("/api/AnalyticsCache", new { id, entityType = "Student", entityId = Guid.NewGuid() });
 
-        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal(409, body.GetProperty("statusCode").GetInt32());
+        Assert.Equal(500, body.GetProperty("statusCode").GetInt32());
         Assert.Equal(response.Headers.GetValues("X-Correlation-ID").Single(), body.GetProperty("correlationId").GetString());
     }
 

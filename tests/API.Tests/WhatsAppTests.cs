@@ -100,6 +100,16 @@ public class WhatsAppTests(ApiFactory factory)
     }
 
     [Fact]
+    public async Task Webhook_WithRepliesDisabled_AnswersAnEmptyTwimlResponse()
+    {
+        var response = await factory.CreateClient().PostAsync("/api/whatsapp/webhook",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["From"] = $"whatsapp:{Student1Phone}", ["Body"] = "hi" }));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Empty(XDocument.Parse(await response.Content.ReadAsStringAsync()).Root!.Elements());
+    }
+
+    [Fact]
     public async Task Registration_ReAsksOnABadNameEmailOrJoiningCode()
     {
         var client = factory.WhatsAppHost().CreateClient();

@@ -96,7 +96,7 @@ public class WhatsAppWebhookController : ControllerBase
         {
             _logger.LogInformation("WhatsApp responses are disabled — suppressing reply to {From}", message.From);
             _logger.LogInformation("Reply content that would have been sent: {Reply}", reply);
-            throw new InvalidOperationException("WhatsApp responses are disabled. Enable them in configuration to send replies.");
+            return Content("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Response></Response>", "text/xml", Encoding.UTF8);
         }
 
         return Content(BuildTwiml(reply), "text/xml", Encoding.UTF8);
