@@ -100,6 +100,20 @@ public class WhatsAppTests(ApiFactory factory)
     }
 
     [Fact]
+    public async Task Registration_AJoiningCodeSentTwiceAtOnce_CreatesOneAccount()
+    {
+        var client = factory.WhatsAppHost().CreateClient();
+        const string phone = "+15557770003";
+        foreach (var body in new[] { "hi", "Dora Dlamini", "dora@example.com", "Pilot" })
+            await MessageAsync(client, phone, body);
+
+        await Task.WhenAll(MessageAsync(client, phone, PreloadedData.DefaultJoiningCode), MessageAsync(client, phone, PreloadedData.DefaultJoiningCode));
+
+        using var db = factory.NewContext();
+        Assert.Equal(1, await db.Users.CountAsync(u => u.PhoneNumber == phone));
+    }
+
+    [Fact]
     public async Task Webhook_WithRepliesDisabled_AnswersAnEmptyTwimlResponse()
     {
         var response = await factory.CreateClient().PostAsync("/api/whatsapp/webhook",

@@ -62,16 +62,25 @@ public sealed class WhatsAppRegistrationService(
 				 + "Please enter your *Full Name* (First and Last name):";
 		}
 
-		session.LastActivityAt = DateTime.UtcNow;
-
-		return session.Step switch
+		// One message of a session at a time, so that a joining code sent twice creates one account
+		await session.Gate.WaitAsync();
+		try
 		{
-			RegistrationStep.AwaitingName        => HandleName(session, input),
-			RegistrationStep.AwaitingEmail        => HandleEmail(session, input),
-			RegistrationStep.AwaitingOccupation   => HandleOccupation(session, input),
-			RegistrationStep.AwaitingJoiningCode  => await HandleJoiningCodeAsync(session, input),
-			_                                     => "Something went wrong. Please send *hi* to start over."
-		};
+			session.LastActivityAt = DateTime.UtcNow;
+
+			return session.Step switch
+			{
+				RegistrationStep.AwaitingName        => HandleName(session, input),
+				RegistrationStep.AwaitingEmail        => HandleEmail(session, input),
+				RegistrationStep.AwaitingOccupation   => HandleOccupation(session, input),
+				RegistrationStep.AwaitingJoiningCode  => await HandleJoiningCodeAsync(session, input),
+				_                                     => "Something went wrong. Please send *hi* to start over."
+			};
+		}
+		finally
+		{
+			session.Gate.Release();
+		}
 	}
 
 	// ── Step handlers ─────────────────────────────────────────────────────────
@@ -327,6 +336,7 @@ public sealed class WhatsAppRegistrationSession
 	public string PhoneNumber { get; init; } = string.Empty;
 	public RegistrationStep Step { get; set; }
 	public DateTime LastActivityAt { get; set; } = DateTime.UtcNow;
+	public SemaphoreSlim Gate { get; } = new(1, 1);
 
 	// Collected fields
 	public string? FullName { get; set; }
