@@ -178,12 +178,19 @@ public class WhatsAppTests(ApiFactory factory)
     [Fact]
     public async Task AnyTextFromAnInstructor_GoesToClaude_WhenItIsTheProvider_WithTheirCoursesStudents()
     {
+        using (var db = factory.NewContext())
+        {
+            // An attempt at a test outside the instructor's course.
+            db.TestAttempts.Add(new TestAttempt { TestId = Guid.NewGuid(), StudentId = PreloadedData.DemoUserId(9), Status = "Completed", AttemptDate = DateTime.UtcNow, Score = 1, ScorePercent = 13 });
+            await db.SaveChangesAsync();
+        }
         var reply = await MessageAsync(factory.WhatsAppHost("Claude").CreateClient(), Instructor1Phone, "courses");
 
         Assert.StartsWith("claude: ", reply);
         Assert.Contains("[INSTRUCTOR DATA]\nInstructor: Irene Instructor", reply);
         Assert.Contains("Introduction to Programming (", reply);
         Assert.Contains("- Sam Student: Progress 30%", reply);
+        Assert.Matches(@"- Stan Student: Progress \d+%, No test attempts", reply);
         Assert.Equal("claude-key", LastRequestTo("claude.test").Request.Headers.GetValues("x-api-key").Single());
     }
 

@@ -172,12 +172,14 @@ namespace API.WhatsApp
                         .Where(m => m.IsActive).Take(5).ToList();
 
                     var matList = new List<string>();
+                    var courseTestIds = new List<Guid>();
 
                     foreach (var mod in modules)
                     {
                         var mats = (await _studyMaterialRepository.GetByModuleIdAsync(mod.Id))
                             .Where(m => m.IsActive).Take(3);
                         matList.AddRange(mats.Select(m => $"{m.Title} [{m.MaterialType}]"));
+                        courseTestIds.AddRange((await _testRepository.GetByModuleIdAsync(mod.Id)).Select(t => t.Id));
                     }
 
                     if (matList.Any()) sb.AppendLine($"   Study Materials: {string.Join(", ", matList.Take(8))}");
@@ -191,7 +193,7 @@ namespace API.WhatsApp
                             if (student is null) continue;
 
                             var lastAttempt = (await _testAttemptRepository.GetByStudentIdAsync(en.StudentId))
-                                .Where(a => a.Score.HasValue).OrderByDescending(a => a.AttemptDate).FirstOrDefault();
+                                .Where(a => a.Score.HasValue && courseTestIds.Contains(a.TestId)).OrderByDescending(a => a.AttemptDate).FirstOrDefault();
 
                             var testInfo = lastAttempt is null ? "No test attempts"
                                 : $"Last test: {lastAttempt.ScorePercent:F0}% ({(lastAttempt.IsPassed ? "Passed" : "Failed")})";
