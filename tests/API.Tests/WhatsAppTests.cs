@@ -178,12 +178,16 @@ public class WhatsAppTests(ApiFactory factory)
     [Fact]
     public async Task AnyTextFromAnInstructor_GoesToClaude_WhenItIsTheProvider_WithTheirCoursesStudents()
     {
-        using (var db = factory.NewContext())
-        {
-            // An attempt at a test outside the instructor's course.
-            db.TestAttempts.Add(new TestAttempt { TestId = Guid.NewGuid(), StudentId = PreloadedData.DemoUserId(9), Status = "Completed", AttemptDate = DateTime.UtcNow, Score = 1, ScorePercent = 13 });
-            await db.SaveChangesAsync();
-        }
+        using var db = factory.NewContext();
+        // An attempt at a test outside the instructor's course.
+        db.TestAttempts.Add(new TestAttempt { TestId = Guid.NewGuid(), StudentId = PreloadedData.DemoUserId(9), Status = "Completed", AttemptDate = DateTime.UtcNow, Score = 1, ScorePercent = 13 });
+        // And one at a test of the course in a module that the context does not list.
+        var module = new Module { Id = Guid.NewGuid(), CourseId = PreloadedData.DemoCourseId, Title = "Retired module", SequenceOrder = 9, IsActive = false };
+        var test = new Test { Id = Guid.NewGuid(), ModuleId = module.Id, Title = "Retired quiz" };
+        var attempt = new TestAttempt { TestId = test.Id, StudentId = PreloadedData.DemoUserId(10), Status = "Completed", AttemptDate = DateTime.UtcNow, Score = 8, ScorePercent = 80, IsPassed = true };
+        db.AddRange(module, test, attempt);
+        await db.SaveChangesAsync();
+
         var reply = await MessageAsync(factory.WhatsAppHost("Claude").CreateClient(), Instructor1Phone, "courses");
 
         Assert.StartsWith("claude: ", reply);
@@ -191,7 +195,12 @@ public class WhatsAppTests(ApiFactory factory)
         Assert.Contains("Introduction to Programming (", reply);
         Assert.Contains("- Sam Student: Progress 30%", reply);
         Assert.Matches(@"- Stan Student: Progress \d+%, No test attempts", reply);
+        Assert.Contains("- Suki Student: Progress 100%, Last test: 80% (Passed)", reply);
         Assert.Equal("claude-key", LastRequestTo("claude.test").Request.Headers.GetValues("x-api-key").Single());
+
+        // The demo course keeps its own modules and attempts for the other tests.
+        db.RemoveRange(module, test, attempt);
+        await db.SaveChangesAsync();
     }
 
     [Fact]

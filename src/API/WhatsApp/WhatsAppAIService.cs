@@ -168,21 +168,24 @@ namespace API.WhatsApp
 
                     sb.AppendLine($"{courseIndex++}. {course.Title} ({enrollments.Count} students)");
 
-                    var modules = (await _moduleRepository.GetByCourseIdAsync(course.Id))
-                        .Where(m => m.IsActive).Take(5).ToList();
+                    var courseModules = (await _moduleRepository.GetByCourseIdAsync(course.Id)).ToList();
+                    var modules = courseModules.Where(m => m.IsActive).Take(5).ToList();
 
                     var matList = new List<string>();
-                    var courseTestIds = new List<Guid>();
 
                     foreach (var mod in modules)
                     {
                         var mats = (await _studyMaterialRepository.GetByModuleIdAsync(mod.Id))
                             .Where(m => m.IsActive).Take(3);
                         matList.AddRange(mats.Select(m => $"{m.Title} [{m.MaterialType}]"));
-                        courseTestIds.AddRange((await _testRepository.GetByModuleIdAsync(mod.Id)).Select(t => t.Id));
                     }
 
                     if (matList.Any()) sb.AppendLine($"   Study Materials: {string.Join(", ", matList.Take(8))}");
+
+                    // The tests of every module of the course, shown or not, for each student's last test
+                    var courseTestIds = new List<Guid>();
+                    foreach (var mod in courseModules)
+                        courseTestIds.AddRange((await _testRepository.GetByModuleIdAsync(mod.Id)).Select(t => t.Id));
 
                     if (enrollments.Any())
                     {
